@@ -1,0 +1,37 @@
+using System;
+using System.Runtime.CompilerServices;
+
+namespace IxveRo.Manager.Services;
+
+/// <summary>
+/// Leichter Snapshot des Spiel-HUDs.
+/// Felder sind bewusst nullable, damit nicht erkannte Werte als "unbekannt"
+/// und nicht fälschlich als 0 gelten.
+/// </summary>
+public sealed record GameHudSnapshot(
+	bool Connected,
+	bool HudDetected,
+	string? CharacterName,
+	int? Level,
+	long? Hp,
+	long? MaxHp,
+	long? Sp,
+	long? MaxSp,
+	bool IsDead,
+	string? DeathReason,
+	string? PageUrl,
+	string SourceKind,
+	DateTime SampledUtc,
+	string? JobName = null,
+	int? JobLevel = null,
+	double? BaseExpPercent = null,
+	double? JobExpPercent = null,
+	int? WeightPercent = null,
+	long? Coins = null,
+	string? MapName = null,
+	string? Channel = null,
+	bool? AutoOn = null,
+	string? AutoStateText = null,
+	int? StatPoints = null,
+	int? SkillPoints = null,
+	bool? GameOnline = null);

@@ -1,0 +1,60 @@
+using System.ComponentModel;
+using System.Diagnostics;
+
+namespace IxveRo.Manager.Services;
+
+public enum ProcessKindBucket
+{
+    Browser,
+    Renderer,
+    Gpu,
+    Utility,
+    Other
+}
+
+public readonly record struct TrackedProcessDescriptor(int ProcessId, ProcessKindBucket Kind);
+
+public readonly record struct PerProcessReading(
+    long WorkingSetBytes,
+    long PrivateBytes,
+    double? CpuPercent);
+
+public readonly record struct ProcessMetricsSnapshot(
+    int ProcessId,
+    long StartTimeUtcTicks,
+    long TotalProcessorTimeTicks,
+    long WorkingSetBytes,
+    long PrivateBytes);
+
+/// <summary>
+/// Returns false instead of throwing when the process is gone, the ID is invalid, or its details
+/// cannot be read.
+/// </summary>
+public sealed class WindowsProcessMetricsProvider : IProcessMetricsProvider
+{
+    public bool TryReadProcess(int processId, out ProcessMetricsSnapshot snapshot)
+    {
+        try
+        {
+            using var p = Process.GetProcessById(processId);
+            // Start time ties the snapshot to one process instance, since Windows can reuse a
+            // process ID after exit.
+            var ticks = p.StartTime.ToUniversalTime().Ticks;
+            var tar = p.TotalProcessorTime.Ticks;
+            var ws = p.WorkingSet64;
+            var pb = p.PrivateMemorySize64;
+            snapshot = new ProcessMetricsSnapshot(
+                processId,
+                ticks,
+                tar,
+                ws,
+                pb);
+            return true;
+        }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or Win32Exception)
+        {
+            snapshot = default;
+            return false;
+        }
+    }
+}
