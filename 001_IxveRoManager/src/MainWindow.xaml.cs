@@ -11,6 +11,7 @@ using IxveRo.Manager.Configuration;
 using IxveRo.Manager.Models;
 using IxveRo.Manager.Services;
 using IxveRo.Manager.Windows;
+using MessageBox = System.Windows.MessageBox;
 
 namespace IxveRo.Manager;
 

@@ -112,7 +112,7 @@ namespace IxveRo.Launcher
         internal static string GetPrivateDotNetDir()
         {
             var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            return Path.Combine(local, "IxveRoMultiManager", "dotnet");
+            return Path.Combine(local, "DrameNex", "dotnet");
         }
 
         internal static string FindValidDotNet10Root()

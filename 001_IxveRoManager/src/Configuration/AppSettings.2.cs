@@ -8,7 +8,7 @@ namespace IxveRo.Manager.Configuration;
 /// falls back to defaults on corruption so the app always boots into a
 /// known-safe state.
 /// </summary>
-public sealed class AppSettings
+public sealed partial class AppSettings
 {
     /// <summary>
     /// Canonical identifiers for the initial 6 profiles; the full supported

@@ -128,29 +128,29 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
             var uptime = (long)((Stopwatch.GetTimestamp() - _startedTimestamp) / (double)Stopwatch.Frequency);
 
             return new ControllerStatusDto(
-                ProductName: "DrameNex",
-                AppVersion: "1.0.0-aetheria-parity",
+                AppName: "DrameNex",
+                Version: "1.0.0-aetheria-parity",
                 DashboardUrl: DashboardUrl,
                 Port: BoundPort,
-                OpenProfiles: openCount,
+                ActiveWindows: openCount,
                 TotalProfiles: totalCount,
-                OpenAllRunning: _coordinator.IsOpenAllRunning,
+                IsOpeningAll: _coordinator.IsOpenAllRunning,
                 GameUrl: _settings.GameUrl,
                 StaggerDelayMs: _settings.StaggerDelayMs,
                 UserDataFolder: _browser.UserDataFolder,
                 UptimeSeconds: Math.Max(0, uptime),
-                OverallMessage: status,
-                LogTail: _logs.ToArray(),
+                DiagnosticStatus: status,
+                RecentLogs: _logs.ToArray(),
                 GridColumns: _settings.GridColumns,
                 WindowSizePreset: _settings.WindowSizePreset,
                 SoundMode: _settings.SoundMode,
-                RestingProfiles: restingCount,
+                RestingWindows: restingCount,
                 SafeEcoModeEnabled: _settings.SafeEcoModeEnabled,
                 ScreenRestMode: _settings.ScreenRestMode,
                 ScreenRestWindowBehavior: _settings.ScreenRestWindowBehavior,
                 BrowserEngine: _settings.BrowserEngine,
                 KeepChromeWindowsOnExit: _settings.KeepChromeWindowsOnExit,
-                ChromeProfilesRoot: _chromeProfilesRoot);
+                ChromeProfilesFolder: _chromeProfilesRoot);
         }
     }
 
@@ -190,7 +190,7 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
 
                 if (active.IsResting)
                 {
-                    active.ExitScreenRest(focus: true);
+                    active.ExitScreenRest(activateWindow: true);
                     AppendLog($"[{id}] Woke from Screen-Rest and focused window.");
                 }
                 else
@@ -246,7 +246,7 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
                 {
                     _states[id].LastForegroundUtc = DateTime.UtcNow;
                 }
-                active.ExitScreenRest(focus: true);
+                active.ExitScreenRest(activateWindow: true);
                 AppendLog($"[{id}] Woke from Screen-Rest and focused window.");
                 return Task.FromResult(new ActionResultDto(true, $"Restored & focused {id}", GetProfileCard(id)));
             }
@@ -511,13 +511,13 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
         }
 
         var saved = _proxyConfig.SaveProxy(id, request);
-        if (!saved.Success)
+        if (!saved.Ok)
         {
-            return (false, saved.Message, GetProfileProxy(id));
+            return (false, saved.Error, GetProfileProxy(id));
         }
 
         // Any mode other than builtin, or a cleared entry, stops the local forwarder.
-        if (saved.Proxy is null || !string.Equals(saved.Proxy.Mode, "builtin", StringComparison.OrdinalIgnoreCase))
+        if (saved.Saved is null || !string.Equals(saved.Saved.Mode, "builtin", StringComparison.OrdinalIgnoreCase))
         {
             _proxyForwarders.Stop(id);
             AppendLog($"[{id}] Cleared proxy (Direct mode).");
@@ -913,7 +913,7 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
             {
                 _states[id].LastForegroundUtc = DateTime.UtcNow;
             }
-            session.ExitScreenRest(focus: true);
+            session.ExitScreenRest(activateWindow: true);
             AppendLog($"[{id}] Woke from Screen-Rest mode.");
             return Task.FromResult(new ActionResultDto(true, $"Restored {id}", GetProfileCard(id)));
         });
@@ -1016,7 +1016,7 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
                     {
                         _states[session.ProfileName].LastForegroundUtc = DateTime.UtcNow;
                     }
-                    session.ExitScreenRest(focus: true);
+                    session.ExitScreenRest(activateWindow: true);
                     wokenCount++;
                 }
             }
@@ -1549,7 +1549,7 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
                             _states[id].LastForegroundUtc = now;
                         }
 
-                        session.ExitScreenRest(focus: true);
+                        session.ExitScreenRest(activateWindow: true);
                         AppendLog($"[{id}] Auto-woke from Screen-Rest because character died!");
                         continue;
                     }
@@ -1660,7 +1660,7 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
             }
             else if (session is ChromeGameWindowSession chrome)
             {
-                chrome.ApplyPreset(preset, focus: true, totalSlots: totalSlots);
+                chrome.ApplyPreset(preset, activate: true, totalProfiles: totalSlots);
             }
         }
     }
@@ -1684,7 +1684,7 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
             }
             else if (session is ChromeGameWindowSession chrome)
             {
-                chrome.ApplyPreset(preset, focus: true, totalSlots: totalSlots);
+                chrome.ApplyPreset(preset, activate: true, totalProfiles: totalSlots);
             }
         }
     }
@@ -1734,7 +1734,7 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
                 }
                 else if (session is ChromeGameWindowSession chrome)
                 {
-                    chrome.ApplyPreset(normalized, focus: true, totalSlots: totalSlots);
+                    chrome.ApplyPreset(normalized, activate: true, totalProfiles: totalSlots);
                     appliedCount++;
                 }
             }
@@ -1937,8 +1937,8 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
                 LowMemoryHintOnRest: _settings.LowMemoryHintOnRest,
                 BrowserEngine: _settings.BrowserEngine,
                 KeepChromeWindowsOnExit: _settings.KeepChromeWindowsOnExit,
-                ChromeProfilesRoot: _chromeProfilesRoot,
-                ChromeAvailable: ChromeProcessInspector.FindChromeExecutable() is not null,
+                ChromeProfilesFolder: _chromeProfilesRoot,
+                ChromeDetected: ChromeProcessInspector.FindChromeExecutable() is not null,
                 ShowRestCurtainWindow: _settings.ShowRestCurtainWindow,
                 AutoRestMinutes: _settings.AutoRestMinutes,
                 ProfileAutoRest: new Dictionary<string, bool>(_settings.ProfileAutoRest, StringComparer.OrdinalIgnoreCase),
@@ -2942,8 +2942,8 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
             var connected = debugPortAvailable && state.LastHud?.Connected == true;
             var snap = state.LastHud;
             hud = new GameHudDto(
-                Connected: connected,
-                HudUnavailable: !debugPortAvailable,
+                HudMonitorActive: connected,
+                NeedsRestartForHud: !debugPortAvailable,
                 HudDetected: snap?.HudDetected ?? false,
                 CharacterName: snap?.CharacterName,
                 Level: snap?.Level,
@@ -2982,16 +2982,16 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
             CpuLabel: cpuLabel,
             RamLabel: ramLabel,
             HealthAlertEnabled: _settings.IsHealthAlertEnabled(state.Id),
-            AlertKind: state.ActiveAlertKind,
-            AlertDetail: state.ActiveAlertDetail,
+            ActiveAlertKind: state.ActiveAlertKind,
+            ActiveAlertDetail: state.ActiveAlertDetail,
             AlertSequence: state.AlertSequence,
             IsResting: state.IsResting,
             RestMode: state.RestMode,
             AutoRestEnabled: _settings.IsAutoRestEnabled(state.Id),
             DeathAlertEnabled: _settings.IsDeathAlertEnabled(state.Id),
             Hud: hud,
-            Location: _locationTracker.GetLocation(state.Id),
-            GameSkillState: state.HealthMonitor.CurrentState,
+            LastLocation: _locationTracker.GetLocation(state.Id),
+            HealthState: state.HealthMonitor.CurrentState,
             Proxy: _proxyConfig.BuildPublicDto(state.Id, _proxyForwarders.GetStatus(state.Id), state.IsOpen, state.ChromeProxyArg));
     }
 

@@ -40,15 +40,15 @@ public interface IGameWindowController : IDisposable
     /// <summary>Adds the next missing NC-XX slot.</summary>
     Task<ActionResultDto> AddProfileSlotAsync();
     /// <summary>Removes one active slot, optionally deleting its profile data.</summary>
-    Task<(bool Ok, int ActiveCount, string? Error)> DeleteProfileSlotAsync(string rawProfileId, bool deleteProfileData);
+    Task<(bool Success, int StatusCode, string Message)> DeleteProfileSlotAsync(string rawProfileId, bool deleteProfileData);
     /// <summary>Stored proxy for the slot.</summary>
-    ProfileProxyDto GetProfileProxy(string rawProfileId);
+    ProfileProxyDto? GetProfileProxy(string rawProfileId);
     /// <summary>Saves a proxy for one slot.</summary>
-    (bool Ok, string? Error, ProfileProxyDto Proxy) UpdateProfileProxy(string rawProfileId, ProxyUpdateRequest request);
+    (bool Success, string? Message, ProfileProxyDto? Data) UpdateProfileProxy(string rawProfileId, ProxyUpdateRequest request);
     /// <summary>Clears the saved proxy for one slot.</summary>
-    (bool Ok, string? Error, ProfileProxyDto Proxy) DeleteProfileProxy(string rawProfileId);
+    (bool Success, string? Message, ProfileProxyDto? Data) DeleteProfileProxy(string rawProfileId);
     /// <summary>Probes a proxy draft for one slot.</summary>
-    Task<ProxyTestResultDto> TestProfileProxyAsync(string rawProfileId, ProxyUpdateRequest draft);
+    Task<ProxyTestResultDto> TestProfileProxyAsync(string rawProfileId, ProxyUpdateRequest? draft);
     ActionResultDto OpenQuickSwitcher();
 
     /// <summary>Opens every active slot.</summary>
@@ -65,23 +65,23 @@ public interface IGameWindowController : IDisposable
     Task<ResourceMetricsDto> GetResourcesAsync();
 
     SettingsDto GetSettings();
-    Task<(bool Ok, string? Error, SettingsDto? Settings)> UpdateSettingsAsync(SettingsUpdateRequest request);
+    Task<(bool Success, string? Message, SettingsDto? Data)> UpdateSettingsAsync(SettingsUpdateRequest request);
 
     /// <summary>
     /// Display names stored through AppSettings are trimmed, flattened to one line and capped at 40
     /// characters.
     /// </summary>
-    Task<(bool Ok, string? Error, ProfileCardDto? Profile)> UpdateProfileDisplayNameAsync(string rawProfileId, string displayName);
-    (bool Ok, string? Error, ProfileCardDto? Profile) UpdateProfileHealthAlert(string rawProfileId, bool enabled);
-    (bool Ok, string? Error, ProfileCardDto? Profile) UpdateProfileAutoRest(string rawProfileId, bool enabled);
-    (bool Ok, string? Error, ProfileCardDto? Profile) UpdateProfileDeathAlert(string rawProfileId, bool enabled);
+    Task<(bool Success, string? Message, ProfileCardDto? Data)> UpdateProfileDisplayNameAsync(string rawProfileId, string displayName);
+    (bool Success, string? Message, ProfileCardDto? Data) UpdateProfileHealthAlert(string rawProfileId, bool enabled);
+    (bool Success, string? Message, ProfileCardDto? Data) UpdateProfileAutoRest(string rawProfileId, bool enabled);
+    (bool Success, string? Message, ProfileCardDto? Data) UpdateProfileDeathAlert(string rawProfileId, bool enabled);
 
     /// <summary>Read-only snapshot of the slot's current HUD state.</summary>
-    Task<(bool Ok, string? Error, string State)> InspectProfileHudAsync(string rawProfileId);
+    Task<(bool Success, string? Message, string? Json)> InspectProfileHudAsync(string rawProfileId);
 
     /// <summary>Custom sound availability keyed by kind.</summary>
     Dictionary<string, bool> GetCustomSoundAvailability();
-    (bool Ok, string? Error) SaveCustomSound(string kind, byte[] bytes);
+    (bool Success, string Message) SaveCustomSound(string kind, byte[] bytes);
     /// <summary>Loads a custom sound when one is available; otherwise false.</summary>
     bool TryReadCustomSound(string kind, out byte[] bytes);
     /// <summary>Removes a custom sound so the default applies again.</summary>
@@ -89,8 +89,8 @@ public interface IGameWindowController : IDisposable
 
     /// <summary>Telegram alert status.</summary>
     TelegramPublicStatusDto GetTelegramStatus();
-    (bool Ok, string? Error, TelegramPublicStatusDto? Status) UpdateTelegramConfig(TelegramUpdateRequest request);
-    Task<(bool Ok, string? Error)> SendTelegramTestAsync();
+    (bool Success, string Message, TelegramPublicStatusDto Data) UpdateTelegramConfig(TelegramUpdateRequest request);
+    Task<(bool Success, string Message)> SendTelegramTestAsync();
 
     event EventHandler? ShutdownRequested;
     event EventHandler? QuickSwitcherRequested;

@@ -3,15 +3,6 @@ using System.Diagnostics;
 
 namespace IxveRo.Manager.Services;
 
-public enum ProcessKindBucket
-{
-    Browser,
-    Renderer,
-    Gpu,
-    Utility,
-    Other
-}
-
 public readonly record struct TrackedProcessDescriptor(int ProcessId, ProcessKindBucket Kind);
 
 public readonly record struct PerProcessReading(

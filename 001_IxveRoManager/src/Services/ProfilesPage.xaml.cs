@@ -1,5 +1,4 @@
 using IxveRo.Manager.Game;
-using IxveRo.Manager.Runtime;
 
 namespace IxveRo.Manager.Services;
 

@@ -281,15 +281,15 @@ public sealed class ProxyConfigService
             Note: c?.Note ?? string.Empty,
             ForwarderRunning: forwarder.Running,
             ForwarderPort: forwarder.LocalPort,
-            ProxyServerUrl: forwarder.ProxyServerUrl,
+            ForwarderUrl: forwarder.ProxyServerUrl,
             ForwarderError: forwarder.LastError,
-            ActiveSession: wanted && forwarderMatchesWanted,
-            RestartRequired: restartRequired,
+            ChromeUsingProxy: wanted && forwarderMatchesWanted,
+            NeedsRestart: restartRequired,
             LastTestOk: c?.LastTestOk,
             LastTestIp: c?.LastTestIp,
             LastTestLatencyMs: c?.LastTestLatencyMs,
             LastTestError: c?.LastTestError,
-            LastTestedAtUtc: c?.LastTestedUtc);
+            LastTestedUtc: c?.LastTestedUtc);
     }
 
     /// <summary>

@@ -11,9 +11,6 @@ using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using WinForms = System.Windows.Forms;
-using WpfApplication = System.Windows.Application;
-using WpfOpenFileDialog = Microsoft.Win32.OpenFileDialog;
 
 namespace IxveRo.Manager.Services;
 

@@ -306,18 +306,18 @@ public sealed class ResourceSampler : IDisposable
                 timestampUtc,
                 SampleQuality.Unavailable,
                 CpuPercent: null,
-                TotalWorkingSetBytes: null,
-                TotalPrivateBytes: null,
-                GpuMemoryDedicatedUsageMb: null,
-                GpuStatusMessage: gpuMessage,
-                UniquePidCount: _uniquePidScratch.Count,
-                MeasuredPidCount: 0,
-                FailedPidCount: failedCount,
-                ProcessKindBreakdown: kindSummary,
-                StatusMessage: $"Unavailable: all {failedCount} WebView2 process(es) exited or were inaccessible.",
+                WorkingSetBytes: null,
+                PrivateBytes: null,
+                GpuPercent: null,
+                GpuStatus: gpuMessage,
+                TotalUniqueProcesses: _uniquePidScratch.Count,
+                MeasuredProcesses: 0,
+                InaccessibleProcesses: failedCount,
+                ProcessKinds: kindSummary,
+                Message: $"Unavailable: all {failedCount} WebView2 process(es) exited or were inaccessible.",
                 GpuProvenance: MetricProvenance.Unavailable,
                 GpuAdapterName: gpuAdapter,
-                SamplerOverheadMs: ElapsedMs(overheadStart));
+                MonitorOverheadMs: ElapsedMs(overheadStart));
         }
 
         // Core fractions are summed across PIDs, then normalized. Example: 0.5 and 1.5 cores on 8
