@@ -28,6 +28,15 @@ public partial class App : System.Windows.Application
         base.OnStartup(e);
         _startupArgs = e.Args;
 
+        // --benchmark runs only the V0.2 benchmark panel; closing it ends the program.
+        if (e.Args.Any(a => string.Equals(a, "--benchmark", StringComparison.OrdinalIgnoreCase)))
+        {
+            var benchmark = new MainWindow();
+            benchmark.Closed += (_, _) => Shutdown(0);
+            benchmark.Show();
+            return;
+        }
+
         bool suppressBrowser = e.Args.Any(a => string.Equals(a, "--no-browser", StringComparison.OrdinalIgnoreCase));
         int requestedPort = ParsePortArg(e.Args);
         string? udfOverride = ParseValueArg(e.Args, "--udf");

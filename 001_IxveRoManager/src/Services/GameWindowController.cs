@@ -2974,7 +2974,7 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
             Index: state.Index,
             DisplayName: _settings.GetDisplayName(state.Id),
             State: state.State,
-            DetailStatus: state.DetailStatus,
+            DetailStatus: LocalizationService.Current.TranslateDetailStatus(state.DetailStatus),
             VerifiedProfile: state.VerifiedProfile,
             RendererStatus: state.RendererStatus,
             LastEvent: state.LastEvent,
