@@ -11,7 +11,7 @@ using MediaPath = System.IO.Path;
 
 namespace IxveRo.Manager.Services;
 
-public sealed class ChromeGameWindowSession : IGameWindowSession
+public sealed class ChromeGameWindowSession : IGameWindowSession, IDetachableGameWindowSession
 {
     /// <summary>
     /// Windows that share this AppUserModelID are grouped together on the taskbar, apart from
