@@ -15,11 +15,13 @@ public sealed class FakeGameWindowController : IGameWindowController
     public (bool, int, string) DeleteResult { get; set; } = (true, 200, "Removed");
     public string DashboardUrl { get; set; } = "";
     public int BoundPort { get; set; }
+    /// <summary>Members named here answer Success = false.</summary>
+    public HashSet<string> Failing { get; } = new();
 
     private ActionResultDto Act(string member, string? id = null, bool success = true)
     {
         lock (Calls) Calls.Add(id is null ? member : member + ":" + id);
-        return new ActionResultDto(success, member + " " + id, Cards.FirstOrDefault(c => c.Id == id));
+        return new ActionResultDto(success && !Failing.Contains(member), member + " " + id, Cards.FirstOrDefault(c => c.Id == id));
     }
 
     public ControllerStatusDto GetStatus() => new("DrameNex", "test", DashboardUrl, BoundPort, Cards.Count(c => c.IsOpen), Cards.Count,
