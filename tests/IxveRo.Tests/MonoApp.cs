@@ -1,0 +1,142 @@
+using System.Diagnostics;
+
+namespace IxveRo.Tests;
+
+/// <summary>
+/// Runs the built net48 launcher and installer under Mono as a user does: in a temporary folder
+/// with its own HOME (so %LOCALAPPDATA% is HOME/.local/share), on an X server of its own.
+/// </summary>
+public sealed class MonoApp : IDisposable
+{
+    private readonly List<Process> _started = new();
+    private Process? _xvfb;
+
+    public string Root { get; } = Path.Combine(Path.GetTempPath(), "ixvero-mono-" + Guid.NewGuid().ToString("N"));
+    public string Home => Path.Combine(Root, "home");
+    public string LocalAppData => Path.Combine(Home, ".local", "share");
+    public string PrivateDotNet => Path.Combine(LocalAppData, "DrameNex", "dotnet");
+    public string Display { get; private set; } = "";
+
+    public MonoApp() => Directory.CreateDirectory(Home);
+
+    /// <summary>The net48 output of a sibling project, built by the test project's ProjectReference.</summary>
+    public static string BuiltDir(string project)
+    {
+        var testBin = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+        var configuration = Path.GetFileName(Path.GetDirectoryName(testBin))!;
+        return Path.GetFullPath(Path.Combine(testBin, "..", "..", "..", "..", "..", project, "bin", configuration, "net48"));
+    }
+
+    /// <summary>Copies a project's built output into Root/name and returns that folder.</summary>
+    public string CopyBuilt(string project, string name)
+    {
+        var dir = Path.Combine(Root, name);
+        Directory.CreateDirectory(dir);
+        foreach (var file in Directory.GetFiles(BuiltDir(project)))
+            File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+        return dir;
+    }
+
+    /// <summary>A .NET 10 root as the programs check it: dotnet.exe and a 10.x folder per named shared framework.</summary>
+    public static void MakeDotNetRoot(string root, params string[] frameworks)
+    {
+        if (frameworks.Length == 0) frameworks = new[] { "Microsoft.NETCore.App", "Microsoft.AspNetCore.App", "Microsoft.WindowsDesktop.App" };
+        foreach (var framework in frameworks)
+            Directory.CreateDirectory(Path.Combine(root, "shared", framework, "10.0.0"));
+        File.WriteAllText(Path.Combine(root, "dotnet.exe"), "");
+    }
+
+    /// <summary>`xvfb-run -a mono exe args` with HOME set; waits up to 60 s for it and returns its exit code and output.</summary>
+    public (int ExitCode, string Out) Run(string exe, params string[] args)
+    {
+        var process = Start("xvfb-run", new[] { "-a", "mono", exe }.Concat(args));
+        var output = process.StandardOutput.ReadToEndAsync();
+        var exitCode = WaitExit(process, 60000);
+        return (exitCode, output.Wait(10000) ? output.Result : "");
+    }
+
+    /// <summary>Starts `mono exe args` on this instance's own Xvfb display (started on first use).</summary>
+    public Process StartOnDisplay(string exe, params string[] args)
+    {
+        if (_xvfb == null)
+        {
+            _xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1280x1024x24 -nolisten tcp")
+            {
+                RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false
+            })!;
+            _xvfb.BeginErrorReadLine();
+            var line = _xvfb.StandardOutput.ReadLineAsync();
+            if (!line.Wait(10000) || string.IsNullOrWhiteSpace(line.Result)) throw new InvalidOperationException("Xvfb did not start");
+            Display = ":" + line.Result.Trim();
+        }
+        return Start("mono", new[] { exe }.Concat(args));
+    }
+
+    /// <summary>Waits up to timeoutMs for a visible window whose name satisfies match and returns its id.</summary>
+    public string WaitWindow(Func<string, bool> match, int timeoutMs = 30000)
+    {
+        var watch = Stopwatch.StartNew();
+        while (watch.ElapsedMilliseconds < timeoutMs)
+        {
+            // Mono names each control's X window after its text; xdotool's --name pattern cannot match
+            // the Thai texts, so every visible named window is listed and its name read back.
+            foreach (var id in Xdotool("search", "--onlyvisible", "--name", ".").Split('\n', StringSplitOptions.RemoveEmptyEntries))
+                if (match(Xdotool("getwindowname", id).TrimEnd('\n'))) return id;
+            Thread.Sleep(250);
+        }
+        throw new TimeoutException("no visible window matched within " + timeoutMs + " ms");
+    }
+
+    /// <summary>Clicks inside the window (a button fills its own X window).</summary>
+    public void Click(string windowId) => Xdotool("mousemove", "--window", windowId, "10", "10", "click", "1");
+
+    public void Key(string windowId, string key) => Xdotool("key", "--window", windowId, key);
+
+    public string Xdotool(params string[] args)
+    {
+        var process = Start("xdotool", args);
+        var output = process.StandardOutput.ReadToEndAsync();
+        WaitExit(process, 10000);
+        return output.Result;
+    }
+
+    /// <summary>Waits up to timeoutMs for the process to end; on timeout it is killed and the test fails.</summary>
+    public static int WaitExit(Process process, int timeoutMs)
+    {
+        if (!process.WaitForExit(timeoutMs))
+        {
+            process.Kill(true);
+            throw new TimeoutException(process.StartInfo.FileName + " did not exit within " + timeoutMs + " ms");
+        }
+        return process.ExitCode;
+    }
+
+    private Process Start(string fileName, IEnumerable<string> args)
+    {
+        var psi = new ProcessStartInfo(fileName)
+        {
+            WorkingDirectory = Root, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+        };
+        foreach (var arg in args) psi.ArgumentList.Add(arg);
+        psi.Environment["HOME"] = Home;
+        psi.Environment["LC_ALL"] = "C.UTF-8";
+        // A runtime named by the test runner's own DOTNET_ROOT must not count as found.
+        psi.Environment.Remove("DOTNET_ROOT");
+        if (Display.Length > 0) psi.Environment["DISPLAY"] = Display;
+        var process = Process.Start(psi)!;
+        process.ErrorDataReceived += (_, _) => { };
+        process.BeginErrorReadLine();
+        lock (_started) _started.Add(process);
+        return process;
+    }
+
+    public void Dispose()
+    {
+        foreach (var process in _started.Append(_xvfb))
+        {
+            try { if (process is { HasExited: false }) process.Kill(true); } catch (InvalidOperationException) { }
+            process?.Dispose();
+        }
+        try { Directory.Delete(Root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+}
