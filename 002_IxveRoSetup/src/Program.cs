@@ -112,7 +112,9 @@ namespace IxveRo.Setup
         {
             // Uses the WScript.Shell COM object through late binding, so no interop assembly is
             // needed. Without that ProgID, no shortcut is made and no error is raised.
-            Type shellType = Type.GetTypeFromProgID("WScript.Shell");
+            Type shellType;
+            // Mono has no COM activation: there GetTypeFromProgID throws instead of returning null.
+            try { shellType = Type.GetTypeFromProgID("WScript.Shell"); } catch (NotImplementedException) { return; }
             if (shellType == null) return;
             object shell = Activator.CreateInstance(shellType);
             try
@@ -473,7 +475,7 @@ namespace IxveRo.Setup
             // The trailing backslash makes the prefix test match only files inside appDir itself,
             // not a sibling folder whose name begins the same way.
             string full = Path.GetFullPath(appDir).TrimEnd('\\') + "\\";
-            foreach (Process p in Process.GetProcessesByName("DrameNex"))
+            foreach (Process p in Process.GetProcessesByName("IxveRoMultiManager"))
             {
                 try
                 {
@@ -507,7 +509,7 @@ namespace IxveRo.Setup
                 "@echo off\r\n" +
                 "chcp 65001 >nul\r\n" +
                 "echo Removing DrameNex program files (your Chrome game profiles are preserved)...\r\n" +
-                "taskkill /F /IM DrameNex.exe >nul 2>&1\r\n" +
+                "taskkill /F /IM IxveRoMultiManager.exe >nul 2>&1\r\n" +
                 "timeout /t 1 /nobreak >nul\r\n" +
                 "del /f /q \"" + desktopLnk + "\" >nul 2>&1\r\n" +
                 "rmdir /s /q \"" + startMenuDir + "\" >nul 2>&1\r\n" +
@@ -576,7 +578,7 @@ namespace IxveRo.Setup
 
         private static void ExtractOverwrite(string zipPath, string destDir)
         {
-            string fullDest = Path.GetFullPath(destDir).TrimEnd('\\') + "\\";
+            string fullDest = Path.GetFullPath(destDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             using (ZipArchive zip = ZipFile.OpenRead(zipPath))
             {
                 foreach (ZipArchiveEntry entry in zip.Entries)
@@ -587,7 +589,7 @@ namespace IxveRo.Setup
                     string target = Path.GetFullPath(Path.Combine(destDir, entry.FullName));
                     // Path.GetFullPath resolves any ".." segments first, so an entry whose
                     // resolved path falls outside the destination prefix is skipped silently. The
-                    // prefix ends in a backslash so that a sibling such as "App2" does not match
+                    // prefix ends in a separator so that a sibling such as "App2" does not match
                     // "App".
                     if (!target.StartsWith(fullDest, StringComparison.OrdinalIgnoreCase)) continue; // zip-slip guard
                     string parent = Path.GetDirectoryName(target);

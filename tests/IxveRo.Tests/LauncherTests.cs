@@ -31,7 +31,7 @@ public class LauncherTests
         var dir = mono.CopyBuilt(Launcher, "launcher");
         foreach (var sub in managerDirs) PlaceStandIn(Path.Combine(dir, sub));
         if (frameworks > 0)
-            MonoApp.MakeDotNetRoot(mono.PrivateDotNet, new[] { "Microsoft.NETCore.App", "Microsoft.AspNetCore.App", "Microsoft.WindowsDesktop.App" }.Take(frameworks).ToArray());
+            MonoApp.MakeDotNetRoot(mono.PrivateDotNet, MonoApp.SharedFrameworks.Take(frameworks).ToArray());
 
         var (exitCode, output) = mono.Run(Path.Combine(dir, "IxveRoLauncher.exe"), "--check-only");
 

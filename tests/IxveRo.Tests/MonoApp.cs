@@ -19,13 +19,17 @@ public sealed class MonoApp : IDisposable
 
     public MonoApp() => Directory.CreateDirectory(Home);
 
+    private static readonly string TestBin = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+
+    public static readonly string[] SharedFrameworks = { "Microsoft.NETCore.App", "Microsoft.AspNetCore.App", "Microsoft.WindowsDesktop.App" };
+
+    /// <summary>A path in the repository (the test assembly sits in tests/IxveRo.Tests/bin/Configuration/net10.0).</summary>
+    public static string RepoPath(params string[] parts) =>
+        Path.GetFullPath(Path.Combine(new[] { TestBin, "..", "..", "..", "..", ".." }.Concat(parts).ToArray()));
+
     /// <summary>The net48 output of a sibling project, built by the test project's ProjectReference.</summary>
-    public static string BuiltDir(string project)
-    {
-        var testBin = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
-        var configuration = Path.GetFileName(Path.GetDirectoryName(testBin))!;
-        return Path.GetFullPath(Path.Combine(testBin, "..", "..", "..", "..", "..", project, "bin", configuration, "net48"));
-    }
+    public static string BuiltDir(string project) =>
+        RepoPath(project, "bin", Path.GetFileName(Path.GetDirectoryName(TestBin))!, "net48");
 
     /// <summary>Copies a project's built output into Root/name and returns that folder.</summary>
     public string CopyBuilt(string project, string name)
@@ -40,7 +44,7 @@ public sealed class MonoApp : IDisposable
     /// <summary>A .NET 10 root as the programs check it: dotnet.exe and a 10.x folder per named shared framework.</summary>
     public static void MakeDotNetRoot(string root, params string[] frameworks)
     {
-        if (frameworks.Length == 0) frameworks = new[] { "Microsoft.NETCore.App", "Microsoft.AspNetCore.App", "Microsoft.WindowsDesktop.App" };
+        if (frameworks.Length == 0) frameworks = SharedFrameworks;
         foreach (var framework in frameworks)
             Directory.CreateDirectory(Path.Combine(root, "shared", framework, "10.0.0"));
         File.WriteAllText(Path.Combine(root, "dotnet.exe"), "");
@@ -49,7 +53,8 @@ public sealed class MonoApp : IDisposable
     /// <summary>`xvfb-run -a mono exe args` with HOME set; waits up to 60 s for it and returns its exit code and output.</summary>
     public (int ExitCode, string Out) Run(string exe, params string[] args)
     {
-        var process = Start("xvfb-run", new[] { "-a", "mono", exe }.Concat(args));
+        // xvfb-run -a takes the first free server number from -n on; a random start keeps concurrent runs apart.
+        var process = Start("xvfb-run", new[] { "-a", "-n", Random.Shared.Next(100, 30000).ToString(), "mono", exe }.Concat(args));
         var output = process.StandardOutput.ReadToEndAsync();
         var exitCode = WaitExit(process, 60000);
         return (exitCode, output.Wait(10000) ? output.Result : "");
@@ -90,8 +95,6 @@ public sealed class MonoApp : IDisposable
     /// <summary>Clicks inside the window (a button fills its own X window).</summary>
     public void Click(string windowId) => Xdotool("mousemove", "--window", windowId, "10", "10", "click", "1");
 
-    public void Key(string windowId, string key) => Xdotool("key", "--window", windowId, key);
-
     public string Xdotool(params string[] args)
     {
         var process = Start("xdotool", args);
@@ -119,23 +122,28 @@ public sealed class MonoApp : IDisposable
         };
         foreach (var arg in args) psi.ArgumentList.Add(arg);
         psi.Environment["HOME"] = Home;
-        psi.Environment["LC_ALL"] = "C.UTF-8";
         // A runtime named by the test runner's own DOTNET_ROOT must not count as found.
         psi.Environment.Remove("DOTNET_ROOT");
         if (Display.Length > 0) psi.Environment["DISPLAY"] = Display;
         var process = Process.Start(psi)!;
-        process.ErrorDataReceived += (_, _) => { };
         process.BeginErrorReadLine();
-        lock (_started) _started.Add(process);
+        _started.Add(process);
         return process;
     }
 
     public void Dispose()
     {
-        foreach (var process in _started.Append(_xvfb))
+        foreach (var process in _started)
         {
-            try { if (process is { HasExited: false }) process.Kill(true); } catch (InvalidOperationException) { }
-            process?.Dispose();
+            try { if (!process.HasExited) process.Kill(true); } catch (InvalidOperationException) { }
+            process.Dispose();
+        }
+        if (_xvfb != null)
+        {
+            // SIGTERM lets Xvfb remove its socket and lock file.
+            using (var kill = Process.Start("kill", _xvfb.Id.ToString())!) kill.WaitForExit(5000);
+            if (!_xvfb.WaitForExit(5000)) _xvfb.Kill();
+            _xvfb.Dispose();
         }
         try { Directory.Delete(Root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
