@@ -384,9 +384,9 @@ namespace IxveRo.Launcher
 
             private static void ExtractOverwrite(string zipPath, string destDir)
             {
-                // The trailing backslash keeps the prefix check from accepting a sibling folder
+                // The trailing separator keeps the prefix check from accepting a sibling folder
                 // whose name only starts with the same text, such as "dotnet2" next to "dotnet".
-                var destFull = Path.GetFullPath(destDir).TrimEnd('\\') + "\\";
+                var destFull = Path.GetFullPath(destDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 using (var archive = ZipFile.OpenRead(zipPath))
                 {
                     foreach (var entry in archive.Entries)

@@ -57,7 +57,11 @@ public sealed class FakeGameWindowController : IGameWindowController
         Act("TestProxy", id + ":" + draft?.Host);
         return Task.FromResult(new ProxyTestResultDto(false, "", 0, "no upstream", GetProfileProxy(id)!));
     }
-    public ActionResultDto OpenQuickSwitcher() => Act("QuickSwitch");
+    public ActionResultDto OpenQuickSwitcher()
+    {
+        QuickSwitcherRequested?.Invoke(this, EventArgs.Empty);
+        return Act("QuickSwitch");
+    }
     public Task<ActionResultDto> OpenAllAsync() => Task.FromResult(Act("OpenAll"));
     public Task<ActionResultDto> CloseAllAsync() => Task.FromResult(Act("CloseAll"));
     public Task<ActionResultDto> RestAllAsync() => Task.FromResult(Act("RestAll"));
