@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Xunit;
@@ -23,6 +24,34 @@ public class InstallerTests
         Assert.True(match.Success, output);
         Assert.True(long.Parse(match.Groups[1].Value) >= 100000);
         Assert.Equal(new FileInfo(MonoApp.RepoPath(Setup, "IxveRoIcon.ico")).Length, long.Parse(match.Groups[2].Value));
+    }
+
+    /// <summary>The installer's own source, built with Mono's compiler without its payload or with one too small.</summary>
+    [Theory]
+    [InlineData(0)]
+    [InlineData(99999)]
+    public void VerifyFailsWithoutFullPayload(int payloadBytes)
+    {
+        using var mono = new MonoApp();
+        var exe = Path.Combine(mono.Root, "IxveRoSetup.exe");
+        var args = new List<string> { "-out:" + exe, "-target:winexe", "-r:System.Windows.Forms.dll", "-r:System.Drawing.dll",
+            "-r:System.IO.Compression.dll", "-r:System.IO.Compression.FileSystem.dll",
+            "-resource:" + MonoApp.RepoPath(Setup, "IxveRoIcon.ico") + ",IxveRoIcon.ico", MonoApp.RepoPath(Setup, "src", "Program.cs") };
+        if (payloadBytes > 0)
+        {
+            File.WriteAllBytes(Path.Combine(mono.Root, "payload.zip"), new byte[payloadBytes]);
+            args.Add("-resource:" + Path.Combine(mono.Root, "payload.zip") + ",IxveRoPayload.zip");
+        }
+        using (var mcs = Process.Start(new ProcessStartInfo("mcs", args) { RedirectStandardOutput = true })!)
+        {
+            mcs.StandardOutput.ReadToEnd();
+            Assert.True(mcs.WaitForExit(60000) && mcs.ExitCode == 0);
+        }
+
+        var (exitCode, output) = mono.Run(exe, "--verify");
+
+        Assert.Equal(2, exitCode);
+        Assert.DoesNotContain("VERIFY_OK", output);
     }
 
     [Fact]
