@@ -45,7 +45,6 @@ public sealed class DashboardPageTests
 
     [Theory]
     [InlineData("", "[data-id='NC-02'][data-act='open']", "Open:NC-02")]
-    [InlineData("", "[data-id='NC-01'][data-tg='alert']", "HealthAlert:NC-01:False")]
     [InlineData("quick-switch", "[data-id='NC-01'][data-act='switch']", "Focus:NC-01")]
     [InlineData("quick-switch", "[data-id='NC-02'][data-act='switch']", "Open:NC-02")]
     public async Task PageDrawsCardsAndButtonReachesController(string page, string selector, string expectedCall)
@@ -66,6 +65,29 @@ public sealed class DashboardPageTests
         Assert.Contains("Hero Lv.99", drawn);
 
         await chromium.EvaluateAsync($"document.querySelector(\"{selector}\").click()");
+        await WaitForCallAsync(fake, expectedCall);
+    }
+
+    [Fact]
+    public async Task CardToggleSurvivesALaterSettingsSave()
+    {
+        var fake = Controller();
+        await using var server = new LocalWebServer(fake, 0, WebRoot, true);
+        await server.StartAsync();
+        using var chromium = new HeadlessChromium(server.DashboardUrl);
+        const string cell = "[data-map='profileHealthAlerts'][data-id='NC-02']", toggle = "[data-id='NC-01'][data-tg='alert']";
+        for (var i = 0; i < 100 && (await chromium.EvaluateAsync($"!!document.querySelector(\"{cell}\") && !!document.querySelector(\"{toggle}\")")).ValueKind != System.Text.Json.JsonValueKind.True; i++)
+            await Task.Delay(150);
+
+        await chromium.EvaluateAsync($"document.querySelector(\"{toggle}\").click()");
+        await WaitForCallAsync(fake, "HealthAlert:NC-01:False");
+        await chromium.EvaluateAsync($"document.querySelector(\"{cell}\").click(); document.querySelector('#setSave').click()");
+        // Only the edited cell is sent: the settings table still shows NC-01 as on, and sending it would undo the toggle.
+        await WaitForCallAsync(fake, "UpdateSettings:NC-02=False");
+    }
+
+    private static async Task WaitForCallAsync(FakeGameWindowController fake, string expectedCall)
+    {
         for (var i = 0; i < 50 && !Calls(fake).Contains(expectedCall); i++)
             await Task.Delay(100);
         Assert.Contains(expectedCall, Calls(fake));

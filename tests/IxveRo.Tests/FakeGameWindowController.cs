@@ -80,7 +80,7 @@ public sealed class FakeGameWindowController : IGameWindowController
         new Dictionary<string, bool>(), false, 0, true, false, new Dictionary<string, bool>(), 6, true, false, 90, Cards.Select(c => c.Id).ToArray());
     public Task<(bool Success, string? Message, SettingsDto? Data)> UpdateSettingsAsync(SettingsUpdateRequest request)
     {
-        Act("UpdateSettings", request.GameUrl);
+        Act("UpdateSettings", string.Join(",", (request.ProfileHealthAlerts ?? new()).Select(kv => kv.Key + "=" + kv.Value)));
         return Task.FromResult<(bool, string?, SettingsDto?)>((true, null, GetSettings()));
     }
     public Task<(bool Success, string? Message, ProfileCardDto? Data)> UpdateProfileDisplayNameAsync(string id, string displayName)

@@ -392,7 +392,7 @@ public partial class GameWindow : Window, IGameWindowSession
             _core = null;
         }
 
-        _reportRendererStatus($"Failed: {kind}");
+        _reportRendererStatus($"Crashed: {kind}"); // the status below raises the one processFailed alert
         _reportStatus($"ProcessFailed: {kind}");
     }
 }
