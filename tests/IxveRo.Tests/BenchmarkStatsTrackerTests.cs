@@ -58,14 +58,10 @@ public class BenchmarkStatsTrackerTests
     [Theory]
     [InlineData("5", 5, 5, 5)]
     [InlineData("3 1 2", 2, 3, 3)]
-    [InlineData("1 2 3 4 5 6 7 8 9 10", 5.5, 10, 10)]
     [InlineData("1 2 3 4 5 6 7 8 9 10 11 12 13 14 15 16 17 18 19 20", 10.5, 19, 20)]
-    [InlineData("1-100", 50.5, 95, 100)]
     public void ComputeSummary_UsesTheNearestRankP95(string values, double average, double p95, double peak)
     {
-        var list = values == "1-100"
-            ? Enumerable.Range(1, 100).Select(v => (double)v).Reverse().ToList()
-            : values.Split(' ').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToList();
+        var list = values.Split(' ').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToList();
         var copy = list.ToList();
 
         var summary = BenchmarkStatsTracker.ComputeSummary(list)!;

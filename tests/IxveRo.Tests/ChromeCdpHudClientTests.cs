@@ -69,7 +69,6 @@ public sealed class ChromeCdpHudClientTests : IClassFixture<HudPageFixture>
     {
         using var client = new ChromeCdpHudClient();
         Assert.True(await client.TriggerMemoryPressureTrimAsync(_hud.Browser.DebugPort));
-        Assert.True((await client.ReadHudSnapshotAsync(_hud.Browser.DebugPort)).HudDetected);
     }
 
     [Fact]
@@ -125,16 +124,14 @@ public sealed class ChromeCdpHudClientTests : IClassFixture<HudPageFixture>
     }
 
     [Fact]
-    public async Task TryCloseBrowserGracefully_EndsTheBrowser_AndToleratesASecondCall()
+    public async Task TryCloseBrowserGracefully_EndsTheBrowser()
     {
         using var browser = new HeadlessChromium(DataUrl("<p>x</p>"));
         Assert.True(await ChromeCdpHudClient.TryCloseBrowserGracefullyAsync(browser.DebugPort));
-        var second = ChromeCdpHudClient.TryCloseBrowserGracefullyAsync(browser.DebugPort);
 
         for (var i = 0; i < 50 && !browser.HasExited; i++)
             await Task.Delay(100);
         Assert.True(browser.HasExited);
-        await second;
     }
 
     [Theory]

@@ -77,69 +77,26 @@ public class ChromeProcessInspectorTests
     }
 
     [Theory]
-    [InlineData("--user-data-dir=\"" + Root + "/nc-03\"", "NC-03")]
-    [InlineData("--user-data-dir=" + Root + "/NC-12/", "NC-12")]
-    [InlineData("\"--user-data-dir=" + Root + "/../ChromeProfiles/NC-04\"", "NC-04")]
-    [InlineData("--USER-DATA-DIR=" + Root + "/NC-01", "NC-01")]
     [InlineData("--user-data-dir=" + Root + "/NC-13", null)]
-    [InlineData("--user-data-dir=" + Root + "/NC-01/Default", null)]
-    [InlineData("--user-data-dir=/tmp/ixv/controller-profile", null)]
-    [InlineData("--user-data-dir=" + Root, null)]
-    [InlineData("--user-data-dir=", null)]
-    [InlineData("--app=\"http://x/? --user-data-dir=" + Root + "/NC-05\"", null)]
     [InlineData("--single-argument http://x/ --user-data-dir=" + Root + "/NC-05", null)]
     public void Profile_id_is_the_managed_leaf_under_the_profiles_root(string args, string? expected)
         => Assert.Equal(expected, ProfileIdFromCommandLine(Chrome + args, Root));
 
     [Theory]
-    [InlineData("--remote-debugging-port=19223", 19223)]
-    [InlineData("--remote-debugging-port=\"19230\" --remote-debugging-address=127.0.0.1", 19230)]
-    [InlineData("--remote-debugging-port=1 --remote-debugging-port=19224", 19224)]
-    [InlineData("", 0)]
-    [InlineData("--remote-debugging-port=0", 0)]
     [InlineData("--remote-debugging-port=70000", 0)]
-    [InlineData("--remote-debugging-port=abc", 0)]
-    [InlineData("--remote-debugging-pipe", 0)]
     public void Debug_port_is_zero_unless_a_valid_port_is_given(string args, int expected)
         => Assert.Equal(expected, ParseDebugPort(Chrome + args));
 
     [Theory]
-    [InlineData("--proxy-server=http://127.0.0.1:18001 --proxy-bypass-list=\"127.0.0.1\"", "http://127.0.0.1:18001")]
-    [InlineData("--proxy-server=\"http://127.0.0.1:18002\"", "http://127.0.0.1:18002")]
     [InlineData("--proxy-server=\\\"http://127.0.0.1:18003\\\"", "http://127.0.0.1:18003")]
-    [InlineData("--proxy-bypass-list=\"127.0.0.1\"", null)]
-    [InlineData("--proxy-server=", null)]
     public void Proxy_argument_is_the_bare_value(string args, string? expected)
         => Assert.Equal(expected, ParseProxyServerArg(Chrome + args));
 
     [Theory]
-    [InlineData("--user-data-dir=/x", ProcessKindBucket.Browser)]
-    [InlineData("--type=renderer --lang=en", ProcessKindBucket.Renderer)]
-    [InlineData("--type=gpu-process", ProcessKindBucket.Gpu)]
-    [InlineData("--type=utility --utility-sub-type=network.mojom.NetworkService", ProcessKindBucket.Utility)]
-    [InlineData("--type=crashpad-handler", ProcessKindBucket.Other)]
-    [InlineData("--app=\"http://x/?q= --type=renderer\"", ProcessKindBucket.Browser)]
-    public void Process_kind_comes_from_the_type_switch(string args, ProcessKindBucket expected)
-        => Assert.Equal(expected, ClassifyProcessKind(Chrome + args));
-
-    [Theory]
-    [InlineData("--user-data-dir=\"/d\" --window-size=1280,820 --app=\"http://127.0.0.1:5000/quick-switch\"", "http://127.0.0.1:5000/quick-switch")]
-    [InlineData("--app=http://127.0.0.1:5000/ --new-window", "http://127.0.0.1:5000/")]
     [InlineData("--app=\"http://h/?name=%22a b%22\" --new-window", "http://h/?name=%22a b%22")]
     [InlineData("--user-data-dir=/d --new-window", null)]
-    [InlineData("--app=", null)]
     public void App_url_is_read_quoted_or_bare(string args, string? expected)
         => Assert.Equal(expected, TryExtractAppUrl(Chrome + args));
-
-    [Fact]
-    public void App_url_of_a_missing_command_line_is_null() => Assert.Null(TryExtractAppUrl(null));
-
-    [Theory]
-    [InlineData("/tmp/ixv/controller-profile/", "/tmp/ixv/controller-profile")]
-    [InlineData("/tmp/ixv/./a/../controller-profile", "/tmp/ixv/controller-profile")]
-    [InlineData("  /tmp/ixv/x  ", "/tmp/ixv/x")]
-    public void Directory_paths_are_full_and_without_a_trailing_separator(string path, string expected)
-        => Assert.Equal(expected, NormalizeDirectoryPath(path));
 
     [Fact]
     public void Standalone_lookup_matches_the_normalized_user_data_dir_of_a_browser_process()

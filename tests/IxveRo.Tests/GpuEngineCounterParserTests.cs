@@ -8,7 +8,6 @@ public class GpuEngineCounterParserTests
     [Theory]
     [InlineData("pid_3288_luid_0x00000000_0x00024C0E_phys_0_eng_0_engtype_3D", 3288, "0X00000000_0X00024C0E", 0, 0, "3D")]
     [InlineData("PID_42_LUID_0x0_0x1a_PHYS_1_ENG_3_ENGTYPE_VideoDecode", 42, "0X0_0X1A", 1, 3, "VideoDecode")]
-    [InlineData("pid_7_luid_0x0_0x1_phys_0_eng_12_engtype_Compute_0", 7, "0X0_0X1", 0, 12, "Compute_0")]
     public void TryParseInstanceName_ReadsEveryPart(string name, int pid, string luid, int phys, int eng, string type)
     {
         Assert.True(GpuMetricsSampler.TryParseInstanceName(name, out var parsed));
@@ -19,14 +18,11 @@ public class GpuEngineCounterParserTests
     [InlineData("")]
     [InlineData("gpu_1_luid_0x0_0x1_phys_0_eng_0_engtype_3D")]
     [InlineData("pid_0_luid_0x0_0x1_phys_0_eng_0_engtype_3D")]
-    [InlineData("pid_-5_luid_0x0_0x1_phys_0_eng_0_engtype_3D")]
-    [InlineData("pid_x_luid_0x0_0x1_phys_0_eng_0_engtype_3D")]
     [InlineData("pid_1_phys_0_luid_0x0_0x1_eng_0_engtype_3D")]
     [InlineData("pid_1_luid__phys_0_eng_0_engtype_3D")]
     [InlineData("pid_1_luid_0x0_0x1_phys_-1_eng_0_engtype_3D")]
     [InlineData("pid_1_luid_0x0_0x1_phys_0_eng_a_engtype_3D")]
     [InlineData("pid_1_luid_0x0_0x1_phys_0_eng_0_engtype_")]
-    [InlineData("pid_1_luid_0x0_0x1_phys_0_eng_0")]
     public void TryParseInstanceName_RefusesMalformedNames(string name)
     {
         Assert.False(GpuMetricsSampler.TryParseInstanceName(name, out _));

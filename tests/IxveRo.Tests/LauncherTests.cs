@@ -78,12 +78,12 @@ public class LauncherTests
     [Fact]
     public void NoRuntimeDownloadFailureOffersRetryAndCancelExits1()
     {
-        using var mono = new MonoApp();
+        using var mono = new MonoApp { HttpProxy = "http://127.0.0.1:1" };
         var dir = mono.CopyBuilt(Launcher, "launcher");
         PlaceStandIn(Path.Combine(dir, "app"));
         var launcher = mono.StartOnDisplay(Path.Combine(dir, "IxveRoLauncher.exe"));
 
-        // Microsoft cannot be reached here, so the first download fails and the window shows why.
+        // Mono sends https through http_proxy as well, and nothing listens on port 1: the first download fails at once and the window shows why.
         mono.WaitWindow(name => name.StartsWith("IxveRo Multi Manager — "));
         mono.WaitWindow(name => name.StartsWith("ดาวน์โหลดไม่สำเร็จ: "), 60000);
         mono.WaitWindow(name => name == "ลองใหม่");

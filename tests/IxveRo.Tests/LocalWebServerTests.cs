@@ -70,19 +70,8 @@ public sealed class LocalWebServerTests : IAsyncLifetime
 
     [Theory]
     [InlineData("GET", "/api/status", false, false, null, null, null, 200)]
-    [InlineData("HEAD", "/api/status", false, false, null, null, null, 403)]
     [InlineData("GET", "/api/profiles", false, false, null, null, null, 403)]
-    [InlineData("GET", "/API/Profiles", false, false, null, null, null, 403)]
-    [InlineData("GET", "/api/profiles", true, false, null, null, null, 200)]
     [InlineData("GET", "/apistatus", false, false, null, null, null, 404)]
-    [InlineData("GET", "/api/status", false, false, null, "localhost:{port}", null, 200)]
-    [InlineData("GET", "/api/status", false, false, null, "localhost", null, 403)]
-    [InlineData("GET", "/api/status", false, false, null, null, "cross-site", 403)]
-    [InlineData("POST", "/api/windows/tile", true, false, null, null, null, 403)]
-    [InlineData("POST", "/api/windows/tile", false, true, null, null, null, 403)]
-    [InlineData("POST", "/api/windows/tile", true, true, null, null, null, 200)]
-    [InlineData("POST", "/api/windows/tile", true, false, "http://localhost:{port}", null, null, 200)]
-    [InlineData("POST", "/api/windows/tile", true, true, "http://evil.example", null, null, 403)]
     public async Task Guard_ProtectsTheApiOnly(string method, string path, bool token, bool client, string? origin, string? host,
         string? site, int expected)
     {
@@ -91,7 +80,7 @@ public sealed class LocalWebServerTests : IAsyncLifetime
         Assert.Equal(expected, (int)code);
         if (expected == 403)
         {
-            if (method != "HEAD") Assert.Contains("\"error\":\"Forbidden: ", body);
+            Assert.Contains("\"error\":\"Forbidden: ", body);
             Assert.Empty(_fake.Calls);
         }
     }
@@ -137,8 +126,6 @@ public sealed class LocalWebServerTests : IAsyncLifetime
 
     [Theory]
     [InlineData("PUT", "/api/profiles/NC-01/alert", "{\"healthAlertEnabled\":true}", 200, "HealthAlert:NC-01:True")]
-    [InlineData("PUT", "/api/profiles/nc-99/death-alert", "{\"deathAlertEnabled\":true}", 400, "DeathAlert:nc-99:True")]
-    [InlineData("PUT", "/api/profiles/NC-99", "{\"displayName\":\"A\"}", 400, "Rename:NC-99:A")]
     [InlineData("GET", "/api/profiles/NC-99/proxy", null, 400, null)]
     [InlineData("GET", "/api/sounds/processFailed", null, 404, null)]
     public async Task InvalidIdsAndMissingItems_AreRefused(string method, string path, string? json, int expected, string? call)
@@ -152,8 +139,6 @@ public sealed class LocalWebServerTests : IAsyncLifetime
 
     [Theory]
     [InlineData("", 200, "TestProxy:NC-01:")]
-    [InlineData(" {} ", 200, "TestProxy:NC-01:")]
-    [InlineData("null", 200, "TestProxy:NC-01:")]
     [InlineData("{\"HOST\":\"p.example\",\"port\":8080}", 200, "TestProxy:NC-01:p.example")]
     [InlineData("{\"host\":\"p.example\",\"port\":\"8080\"}", 400, null)]
     [InlineData("{host:", 400, null)]

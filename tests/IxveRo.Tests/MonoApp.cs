@@ -16,6 +16,7 @@ public sealed class MonoApp : IDisposable
     public string LocalAppData => Path.Combine(Home, ".local", "share");
     public string PrivateDotNet => Path.Combine(LocalAppData, "DrameNex", "dotnet");
     public string Display { get; private set; } = "";
+    public string? HttpProxy { get; init; }
 
     public MonoApp() => Directory.CreateDirectory(Home);
 
@@ -125,6 +126,7 @@ public sealed class MonoApp : IDisposable
         // A runtime named by the test runner's own DOTNET_ROOT must not count as found.
         psi.Environment.Remove("DOTNET_ROOT");
         if (Display.Length > 0) psi.Environment["DISPLAY"] = Display;
+        if (HttpProxy != null) psi.Environment["http_proxy"] = HttpProxy;
         var process = Process.Start(psi)!;
         process.BeginErrorReadLine();
         _started.Add(process);

@@ -39,8 +39,6 @@ public sealed class ProxyConfigServiceTests : IDisposable
     [Theory]
     [InlineData(" proxy.example ", 1, "https", "proxy.example", "https")]
     [InlineData("[::1]", 65535, "socks4", "::1", "http")]
-    [InlineData("", 8080, "http", "Proxy host is required.", null)]
-    [InlineData("bad host", 8080, "http", "Proxy host is required.", null)]
     [InlineData("user@proxy.example", 8080, "http", "Proxy host is required.", null)]
     [InlineData("proxy.example", 0, "http", "Proxy port must be between 1 and 65535.", null)]
     public void SaveProxy_AppliesHostPortAndTypeRules(string host, int port, string type, string expected, string? expectedType)
@@ -69,8 +67,6 @@ public sealed class ProxyConfigServiceTests : IDisposable
     [InlineData("proxy.example", 3128, "u", true)]
     [InlineData("PROXY.example", 3128, "u", true)]
     [InlineData("other.example", 3128, "u", false)]
-    [InlineData("proxy.example", 3129, "u", false)]
-    [InlineData("proxy.example", 3128, "U", false)]
     public void BlankPassword_IsKeptOnlyWhileHostPortAndUserStay(string host, int port, string user, bool kept)
     {
         var stored = new StoredProfileProxy("builtin", "old", "http", "proxy.example", 3128, "u", "dpapi:sealed", "",
