@@ -57,18 +57,16 @@ public partial class App : System.Windows.Application
             _ownsMutex = createdNew;
             if (!createdNew)
             {
-                bool handedOver = !suppressBrowser;
-                if (handedOver)
+                // Another instance owns the controller, so this one only hands the dashboard over
+                // (unless --no-browser) and ends, whether or not the hand-over worked.
+                if (!suppressBrowser)
                 {
-                    handedOver = await TryOpenExistingDashboardAsync(e.Args);
+                    await TryOpenExistingDashboardAsync(e.Args);
                 }
-                if (handedOver)
-                {
-                    try { _singleInstanceMutex.Dispose(); } catch { }
-                    _singleInstanceMutex = null;
-                    Shutdown(0);
-                    return;
-                }
+                try { _singleInstanceMutex.Dispose(); } catch { }
+                _singleInstanceMutex = null;
+                Shutdown(0);
+                return;
             }
         }
 

@@ -273,6 +273,9 @@ namespace IxveRo.Setup
             };
             _btnClose.FlatAppearance.BorderColor = Color.FromArgb(71, 85, 105);
             _btnClose.Click += (s, e) => { this.Close(); };
+            // Closing ends the process and the install running in the background with it, so the
+            // user cannot close the window until the install has ended.
+            FormClosing += (s, e) => { if (_installing && e.CloseReason == CloseReason.UserClosing) e.Cancel = true; };
 
             Controls.Add(header);
             Controls.Add(lblInfo);
@@ -514,7 +517,7 @@ namespace IxveRo.Setup
                 "del /f /q \"" + desktopLnk + "\" >nul 2>&1\r\n" +
                 "rmdir /s /q \"" + startMenuDir + "\" >nul 2>&1\r\n" +
                 "reg delete \"HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\DrameNex\" /f >nul 2>&1\r\n" +
-                "start \"\" /b cmd /c \"timeout /t 2 /nobreak >nul && rmdir /s /q \\\"" + appDir + "\\\"\"\r\n" +
+                "start \"\" /b cmd /c \"timeout /t 2 /nobreak >nul && rmdir /s /q \"" + appDir + "\"\"\r\n" +
                 "exit /b 0\r\n";
             // No BOM, because cmd would read BOM bytes as part of the first command.
             File.WriteAllText(uninstallCmd, script, new UTF8Encoding(false));

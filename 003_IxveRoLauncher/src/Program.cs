@@ -5,6 +5,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -168,11 +169,14 @@ namespace IxveRo.Launcher
         private static string BuildArgsString(string[] args)
         {
             // Arguments with a space, tab or quote are wrapped in quotes, with inner quotes
-            // escaped. For example, a b"c becomes "a b\"c". Other arguments pass through
-            // unchanged.
+            // escaped and the backslashes before a quote or the closing quote doubled. For
+            // example, a b"c becomes "a b\"c", and C:\my dir\ becomes "C:\my dir\\". Other
+            // arguments pass through unchanged.
             if (args == null || args.Length == 0) return string.Empty;
             return string.Join(" ", args.Select(a =>
-                a.IndexOfAny(new[] { ' ', '\t', '"' }) >= 0 ? "\"" + a.Replace("\"", "\\\"") + "\"" : a));
+                a.IndexOfAny(new[] { ' ', '\t', '"' }) >= 0
+                    ? "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)\z", "$1$1") + "\""
+                    : a));
         }
 
         // ===== In-launcher .NET 10 auto-install window =====

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Xunit;
@@ -55,6 +57,29 @@ public class InstallerTests
     }
 
     [Fact]
+    public void CloseDuringTheInstallKeepsTheWindowOpen()
+    {
+        // The runtime download goes through a proxy that never answers, so the install stays running.
+        var silentProxy = new TcpListener(IPAddress.Loopback, 0);
+        silentProxy.Start();
+        try
+        {
+            using var mono = new MonoApp { HttpProxy = "http://127.0.0.1:" + ((IPEndPoint)silentProxy.LocalEndpoint).Port };
+            var installer = mono.StartOnDisplay(Path.Combine(mono.CopyBuilt(Setup, "setup"), "IxveRoSetup.exe"));
+            mono.Click(mono.WaitWindow(name => name == "ติดตั้งเลย (ฟรี)"));
+            mono.WaitWindow(name => name == "กำลังแตกไฟล์โปรแกรม DrameNex...");
+
+            mono.Click(mono.WaitWindow(name => name == "ปิด"));
+
+            Assert.False(installer.WaitForExit(3000));
+        }
+        finally
+        {
+            silentProxy.Stop();
+        }
+    }
+
+    [Fact]
     public void InstallWindowInstallsAppAfterAFailedAttempt()
     {
         using var mono = new MonoApp();
@@ -94,7 +119,8 @@ public class InstallerTests
         Assert.StartsWith("@echo off\r\n", script);
         Assert.Contains("taskkill /F /IM IxveRoMultiManager.exe ", script);
         Assert.Contains("reg delete \"HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\DrameNex\" /f", script);
-        Assert.Contains("rmdir /s /q \\\"" + appDir + "\\\"", script);
+        // cmd takes no backslash escapes: the inner cmd strips the outer quotes and keeps the path's own.
+        Assert.Contains("start \"\" /b cmd /c \"timeout /t 2 /nobreak >nul && rmdir /s /q \"" + appDir + "\"\"\r\n", script);
 
         // Mono keeps HKCU as one values.xml per key, under lower-cased key names.
         var key = Path.Combine(mono.Home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "uninstall", "dramenex", "values.xml");

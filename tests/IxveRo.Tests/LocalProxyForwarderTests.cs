@@ -12,6 +12,7 @@ public sealed class LocalProxyForwarderTests : IDisposable
 {
     private const string User = "fwd-user";
     private const string Pass = "p@ss:word";
+    private static readonly string Auth = "Proxy-Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes($"{User}:{Pass}"));
     private readonly CancellationTokenSource _cts = new(TimeSpan.FromSeconds(30));
     private readonly List<TcpListener> _listeners = new();
     private readonly ConcurrentQueue<string> _upstreamSaw = new();
@@ -85,6 +86,30 @@ public sealed class LocalProxyForwarderTests : IDisposable
         Assert.StartsWith(expected, test.Error);
     }
 
+    [Fact]
+    public async Task KeptAliveBrowserConnection_SendsTheCredentialsWithEveryRequest()
+    {
+        // This upstream keeps its connections alive, answers each request itself and checks the credentials of every one.
+        var upstreamPort = Serve(async c =>
+        {
+            for (var head = await ReadHeadAsync(c); head.Length > 0; head = await ReadHeadAsync(c))
+            {
+                var close = head.Contains("\r\nConnection: close\r\n");
+                await WriteAsync(c, $"HTTP/1.1 {(head.Contains(Auth + "\r\n") ? "200 OK" : "407 Proxy Authentication Required")}\r\n" +
+                                    $"Content-Length: 0\r\n{(close ? "Connection: close\r\n" : "")}\r\n");
+                if (close) return;
+            }
+        });
+        using var forwarder = new LocalProxyForwarder(Upstream("http", upstreamPort));
+        forwarder.Start();
+        using var browser = new HttpClient(new HttpClientHandler { Proxy = new WebProxy(forwarder.ProxyServerUrl) });
+
+        var first = await browser.GetAsync("http://game.test/a", _cts.Token);
+        var second = await browser.GetAsync("http://game.test/b", _cts.Token);
+
+        Assert.Equal((HttpStatusCode.OK, HttpStatusCode.OK), (first.StatusCode, second.StatusCode));
+    }
+
     private static UpstreamProxyEndpoint Upstream(string type, int port) => new(type, "127.0.0.1", port, User, Pass);
 
     private int DeadPort()
@@ -146,8 +171,7 @@ public sealed class LocalProxyForwarderTests : IDisposable
     {
         var head = await ReadHeadAsync(c);
         _upstreamSaw.Enqueue(head);
-        var auth = "Proxy-Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes($"{User}:{Pass}"));
-        if (!head.Contains(auth + "\r\n"))
+        if (!head.Contains(Auth + "\r\n"))
         {
             await WriteAsync(c, "HTTP/1.1 407 Proxy Authentication Required\r\nContent-Length: 0\r\n\r\n");
             return;

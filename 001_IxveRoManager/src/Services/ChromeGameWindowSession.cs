@@ -537,7 +537,7 @@ public sealed class ChromeGameWindowSession : IGameWindowSession, IDetachableGam
         }
     }
 
-    public GridLayoutResult PlaceInGridSlot(int totalProfiles = 6)
+    public GridLayoutResult PlaceInGridSlot(int totalProfiles = 6, bool activate = true)
     {
         TotalProfileSlots = AppSettings.NormalizeProfileCount(totalProfiles);
         GridLayoutResult layout = WindowLayoutService.CalculatePrimaryGrid(TotalProfileSlots);
@@ -551,7 +551,7 @@ public sealed class ChromeGameWindowSession : IGameWindowSession, IDetachableGam
             int top = (int)Math.Round(rect.Top * scale);
             int width = (int)Math.Round(rect.Width * scale);
             int height = (int)Math.Round(rect.Height * scale);
-            ChromeProcessInspector.MoveAndResizeWindow(_mainHwnd, left, top, width, height, activate: true);
+            ChromeProcessInspector.MoveAndResizeWindow(_mainHwnd, left, top, width, height, activate);
         }
 
         return layout;
@@ -576,7 +576,7 @@ public sealed class ChromeGameWindowSession : IGameWindowSession, IDetachableGam
 
         if (normalized == "tile-3x2")
         {
-            return PlaceInGridSlot(TotalProfileSlots);
+            return PlaceInGridSlot(TotalProfileSlots, activate);
         }
 
         (int x, int y, int width, int height) = ComputeInitialPixelRect(SlotIndex, normalized, TotalProfileSlots);
@@ -669,8 +669,8 @@ public sealed class ChromeGameWindowSession : IGameWindowSession, IDetachableGam
         if (_mainHwnd != IntPtr.Zero)
         {
             // Eco rest always wakes to the 1600x900 preset for this slot, even when a placement
-            // was saved before rest, and the saved rect is dropped.
-            if (_lastRestWindowBehavior == "eco-960-1600")
+            // was saved before rest, and the saved rect is dropped. An awake window stays put.
+            if (wasResting && _lastRestWindowBehavior == "eco-960-1600")
             {
                 _savedRectBeforeRest = null;
                 (int ex, int ey, int ew, int eh) = ComputeInitialPixelRect(

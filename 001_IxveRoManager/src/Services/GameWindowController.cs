@@ -856,6 +856,7 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
             bool ecoQos;
             int cpuCap;
             int totalSlots;
+            string displayName;
             lock (_sync)
             {
                 mode = _settings.ScreenRestMode;
@@ -866,6 +867,7 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
                 ecoQos = _settings.EnableWindowsEcoQosOnRest;
                 cpuCap = _settings.RestCpuCapBasisPoints;
                 totalSlots = _settings.ProfileCount;
+                displayName = _settings.GetDisplayName(id);
             }
 
             // The current settings are pushed into the Chrome session before EnterScreenRest,
@@ -877,7 +879,7 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
                 csSettings.EnableWindowsEcoQos = ecoQos;
                 csSettings.RestCpuCapBasisPoints = cpuCap;
                 csSettings.TotalProfileSlots = totalSlots;
-                csSettings.UpdateDisplayName(_settings.GetDisplayName(id));
+                csSettings.UpdateDisplayName(displayName);
             }
 
             session.EnterScreenRest(mode, behavior, mute, hint);
@@ -949,10 +951,12 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
             foreach (var session in _coordinator.GetActiveSessions())
             {
                 bool isDead;
+                string displayName;
                 lock (_sync)
                 {
                     var profileDto = _states[session.ProfileName].LastHud;
                     isDead = profileDto?.IsDead == true;
+                    displayName = _settings.GetDisplayName(session.ProfileName);
                 }
 
                 if (isDead)
@@ -970,7 +974,7 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
                     csSettings.EnableWindowsEcoQos = ecoQos;
                     csSettings.RestCpuCapBasisPoints = cpuCap;
                     csSettings.TotalProfileSlots = totalSlots;
-                    csSettings.UpdateDisplayName(_settings.GetDisplayName(session.ProfileName));
+                    csSettings.UpdateDisplayName(displayName);
                 }
 
                 if (!session.IsResting)
@@ -1583,11 +1587,13 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
                             chromeSettings.RestWindowBehavior = windowBehavior;
                             chromeSettings.EnableWindowsEcoQos = ecoQos;
                             chromeSettings.RestCpuCapBasisPoints = cpuCap;
+                            string displayName;
                             lock (_sync)
                             {
                                 chromeSettings.TotalProfileSlots = _settings.ProfileCount;
+                                displayName = _settings.GetDisplayName(id);
                             }
-                            chromeSettings.UpdateDisplayName(_settings.GetDisplayName(id));
+                            chromeSettings.UpdateDisplayName(displayName);
                         }
 
                         session.EnterScreenRest(cpuPolicy, windowBehavior, muteRest, memHint);
@@ -1957,8 +1963,8 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
 
     public async Task<(bool Success, string? Message, SettingsDto? Data)> UpdateSettingsAsync(SettingsUpdateRequest request)
     {
-        // The URL and stagger are validated before the lock, so a rejected request changes
-        // nothing. The stagger range is inclusive: 200 and 10000 are both accepted.
+        // The URL, stagger and display-name keys are validated before the lock, so a rejected
+        // request changes nothing. The stagger range is inclusive: 200 and 10000 are both accepted.
         string? normalizedGameUrl = null;
         if (request.GameUrl is not null)
         {
@@ -1972,6 +1978,11 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
         if (request.StaggerDelayMs.HasValue && (request.StaggerDelayMs.Value < 200 || request.StaggerDelayMs.Value > 10000))
         {
             return (false, "StaggerDelayMs must be between 200 and 10000.", null);
+        }
+
+        if (request.ProfileDisplayNames?.Keys.FirstOrDefault(k => !AppSettings.TryNormalizeProfileId(k, out _)) is { } unknownId)
+        {
+            return (false, $"Unknown profile ID '{unknownId}' in profileDisplayNames.", null);
         }
 
         var renamed = new List<(string Id, string DisplayName)>();

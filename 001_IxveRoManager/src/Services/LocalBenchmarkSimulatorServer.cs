@@ -131,6 +131,7 @@ public sealed class LocalBenchmarkSimulatorServer : IDisposable
         var entry = _telemetry.GetOrAdd(profile, _ => new MutableTelemetry());
         lock (entry.Sync)
         {
+            entry.OpenSockets++;
             entry.Connected = true;
             entry.LastSeenUtc = DateTime.UtcNow;
         }
@@ -171,10 +172,10 @@ public sealed class LocalBenchmarkSimulatorServer : IDisposable
         finally
         {
             // This runs however the loop ended, so Connected drops to false on close, abort or
-            // cancellation.
+            // cancellation of the profile's last open socket.
             lock (entry.Sync)
             {
-                entry.Connected = false;
+                entry.Connected = --entry.OpenSockets > 0;
             }
             socket.Dispose();
         }
@@ -399,6 +400,7 @@ public sealed class LocalBenchmarkSimulatorServer : IDisposable
     {
         public readonly object Sync = new();
         public bool Connected;
+        public int OpenSockets;
         public int HeartbeatCount;
         public DateTime? PreviousHeartbeatUtc;
         public double MaxHeartbeatGapMs;

@@ -361,6 +361,7 @@ public sealed class LocalProxyForwarder : IDisposable
             if (line.Length == 0)
                 break;
             if (line.StartsWith("Proxy-Connection:", StringComparison.OrdinalIgnoreCase)
+                || line.StartsWith("Connection:", StringComparison.OrdinalIgnoreCase)
                 || line.StartsWith("Proxy-Authorization:", StringComparison.OrdinalIgnoreCase))
             {
                 continue;
@@ -378,6 +379,7 @@ public sealed class LocalProxyForwarder : IDisposable
         string password)
     {
         var headerLines = originalHeaderText.Split("\r\n", StringSplitOptions.None);
+        var withCredentials = !string.IsNullOrEmpty(username) || !string.IsNullOrEmpty(password);
         var sb = new StringBuilder();
         if (headerLines.Length > 0)
             sb.Append(headerLines[0]).Append("\r\n");
@@ -388,16 +390,22 @@ public sealed class LocalProxyForwarder : IDisposable
             if (line.Length == 0)
                 break;
             // Any client-supplied Proxy-Authorization is dropped, so at most one, built from our
-            // credentials, reaches the upstream.
-            if (line.StartsWith("Proxy-Authorization:", StringComparison.OrdinalIgnoreCase))
+            // credentials, reaches the upstream. With credentials the client's connection headers
+            // go too, as the connection is closed after this request (see below).
+            if (line.StartsWith("Proxy-Authorization:", StringComparison.OrdinalIgnoreCase)
+                || withCredentials && (line.StartsWith("Connection:", StringComparison.OrdinalIgnoreCase)
+                                       || line.StartsWith("Proxy-Connection:", StringComparison.OrdinalIgnoreCase)))
                 continue;
             sb.Append(line).Append("\r\n");
         }
 
-        if (!string.IsNullOrEmpty(username) || !string.IsNullOrEmpty(password))
+        if (withCredentials)
         {
             var token = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{username}:{password}"));
             sb.Append($"Proxy-Authorization: Basic {token}\r\n");
+            // Later requests on a kept-alive connection would be relayed raw, without the header,
+            // so the client is made to open a new connection for each request.
+            sb.Append("Connection: close\r\n");
         }
 
         sb.Append("\r\n");

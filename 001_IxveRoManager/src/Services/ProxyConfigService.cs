@@ -140,7 +140,8 @@ public sealed class ProxyConfigService
             lock (_sync)
             {
                 _configs.Remove(pid);
-                SaveSafeLocked();
+                if (!SaveSafeLocked())
+                    return (false, SaveFailedError, null);
             }
 
             return (true, null, null);
@@ -208,7 +209,8 @@ public sealed class ProxyConfigService
                 dirty ? null : prior?.LastTestError,
                 dirty ? null : prior?.LastTestedUtc);
             _configs[pid] = merged;
-            SaveSafeLocked();
+            if (!SaveSafeLocked())
+                return (false, SaveFailedError, null);
             return (true, null, merged);
         }
     }
@@ -345,11 +347,13 @@ public sealed class ProxyConfigService
         }
     }
 
+    private const string SaveFailedError = "Unable to save proxy settings file.";
+
     /// <summary>
     /// The caller must hold _sync. Writing to a temp file and moving it over the target replaces
-    /// the file whole.
+    /// the file whole. Returns false when the file could not be written.
     /// </summary>
-    private void SaveSafeLocked()
+    private bool SaveSafeLocked()
     {
         try
         {
@@ -361,10 +365,11 @@ public sealed class ProxyConfigService
             var temp = _filePath + ".tmp";
             File.WriteAllText(temp, payload);
             File.Move(temp, _filePath, overwrite: true);
+            return true;
         }
         catch
         {
-            // ignore
+            return false;
         }
     }
 }

@@ -136,6 +136,7 @@ public sealed class ResourceSampler : IDisposable
         if (environment is null)
         {
             _previous.Clear();
+            _lastPerProcessReadings.Clear();
             _gpuSampler?.Reset();
             return new ResourceSample(timestampUtc, SampleQuality.Idle, null, null, null, null,
                 "N/A (no active WebView2 processes)", 0, 0, 0, new ProcessKindSummary(0, 0, 0, 0, 0),
@@ -158,6 +159,7 @@ public sealed class ResourceSampler : IDisposable
             // Baselines are dropped on any enumeration failure, so the next successful tick
             // reports BaselinePending rather than a delta across the gap.
             _previous.Clear();
+            _lastPerProcessReadings.Clear();
             _gpuSampler?.Reset();
             return new ResourceSample(timestampUtc, SampleQuality.Unavailable, null, null, null, null,
                 DefaultGpuUnavailableMessage, 0, 0, 0, new ProcessKindSummary(0, 0, 0, 0, 0),

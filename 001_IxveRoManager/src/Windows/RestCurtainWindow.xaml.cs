@@ -162,6 +162,7 @@ public partial class RestCurtainWindow : Window
             HudBox.Visibility = Visibility.Collapsed;
             CurtainHeading.Text = Services.LocalizationService.Current.Get("window.restTitle", "พักจอ · ประหยัดทรัพยากร");
             CurtainHeading.Foreground = NormalHeadingBrush;
+            Title = $"{CurtainHeading.Text} — {_profileId} ({_displayName})";
         }
     }
 
