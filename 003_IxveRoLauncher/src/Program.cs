@@ -22,7 +22,7 @@ namespace IxveRo.Launcher
         {
             // Enables TLS 1.2 and 1.3 for the HTTPS downloads, since .NET Framework defaults may
             // not include them.
-            System.Net.ServicePointManager.SecurityProtocol =
+            ServicePointManager.SecurityProtocol =
                 SecurityProtocolType.Tls13 | SecurityProtocolType.Tls12;
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
@@ -305,7 +305,7 @@ namespace IxveRo.Launcher
 
                     // Checked only after both archives are extracted, since a valid root needs all
                     // three shared frameworks together.
-                    if (!Program.IsValidDotNet10Root(privateDir))
+                    if (!IsValidDotNet10Root(privateDir))
                     {
                         throw new InvalidOperationException("ไฟล์ .NET 10 Runtime ไม่สมบูรณ์หลังแตกไฟล์");
                     }
