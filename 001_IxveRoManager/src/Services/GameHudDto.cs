@@ -1,6 +1,6 @@
 namespace IxveRo.Manager.Services;
 
-/// <summary>Estado do HUD da janela do jogo.</summary>
+/// <summary>HUD state of the game window.</summary>
 public sealed record GameHudDto(
     bool HudMonitorActive,
     bool NeedsRestartForHud,

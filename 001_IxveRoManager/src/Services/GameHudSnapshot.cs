@@ -4,9 +4,9 @@ using System.Runtime.CompilerServices;
 namespace IxveRo.Manager.Services;
 
 /// <summary>
-/// Leichter Snapshot des Spiel-HUDs.
-/// Felder sind bewusst nullable, damit nicht erkannte Werte als "unbekannt"
-/// und nicht fälschlich als 0 gelten.
+/// Lightweight snapshot of the game HUD.
+/// The HUD value fields are deliberately nullable, so unrecognized values count
+/// as "unknown" and not wrongly as 0.
 /// </summary>
 public sealed record GameHudSnapshot(
 	bool Connected,

@@ -1,19 +1,19 @@
 namespace IxveRo.Manager.Services;
 
 /// <summary>
-/// Una lectura RAW del contador PDH <c>\GPU Engine(*)\Utilization Percentage</c>:
-/// identificador de instancia, valor double y CStatus del PDH.
+/// One raw reading of the PDH counter <c>\GPU Engine(*)\Utilization Percentage</c>:
+/// instance name, double value and PDH CStatus.
 /// </summary>
 public readonly record struct RawGpuEngineReading(string InstanceName, double UtilizationPercent, uint CounterStatus);
 
 /// <summary>
-/// Una instancia GPU Engine parseada. Formato del nombre de instancia:
+/// A parsed GPU Engine instance. Instance name format:
 /// <c>pid_3288_luid_0x00000000_0x00024C0E_phys_0_eng_0_engtype_3D</c>.
 /// </summary>
-/// <param name="ProcessId">Process ID embebido en el nombre de la instancia.</param>
-/// <param name="LuidKey">Identificador lógico del adaptador (LUID).</param>
-/// <param name="PhysicalAdapterIndex"><c>phys_N</c> en el nombre.</param>
-/// <param name="EngineIndex"><c>eng_N</c> en el nombre.</param>
+/// <param name="ProcessId">Process ID embedded in the instance name.</param>
+/// <param name="LuidKey">Locally unique identifier (LUID) of the adapter, uppercased.</param>
+/// <param name="PhysicalAdapterIndex"><c>phys_N</c> in the name.</param>
+/// <param name="EngineIndex"><c>eng_N</c> in the name.</param>
 /// <param name="EngineType"><c>3D</c>, <c>Compute_0..N</c>, <c>VideoDecode</c>, etc.</param>
 public readonly record struct ParsedGpuEngineInstance(
     int ProcessId,
@@ -23,17 +23,17 @@ public readonly record struct ParsedGpuEngineInstance(
     string EngineType);
 
 /// <summary>
-/// Agregado de una muestra GPU.
+/// Aggregated result of one GPU sample.
 /// </summary>
-/// <param name="Provenance"><see cref="MetricProvenance"/> de la muestra.</param>
-/// <param name="UtilizationPercent">Utilización total o <c>null</c>.</param>
-/// <param name="AdapterName">Nombre del adaptador o <c>null</c> si no aplica.</param>
-/// <param name="DominantEngineType">Engine con mayor peso (3D, Compute, etc.) o <c>null</c>.</param>
-/// <param name="Engine3DPercent">Suma de engines 3D o <c>null</c>.</param>
-/// <param name="EngineCopyPercent">Suma de engines Copy o <c>null</c>.</param>
-/// <param name="MatchedEngineInstances">Número de instancias PDH del proceso elegido.</param>
-/// <param name="IsThrottledReuse">Si esta muestra reusa el último valor.</param>
-/// <param name="StatusMessage">Mensaje humano corto para overlay/diagnóstico.</param>
+/// <param name="Provenance"><see cref="MetricProvenance"/> of the sample.</param>
+/// <param name="UtilizationPercent">Value of the busiest (dominant) engine, or <c>null</c>.</param>
+/// <param name="AdapterName">Name of the dominant adapter (its LUID if unknown), or <c>null</c> if not applicable.</param>
+/// <param name="DominantEngineType">Type of the busiest engine (3D, Compute, etc.), or <c>null</c>.</param>
+/// <param name="Engine3DPercent">Highest 3D engine value on the dominant adapter (each engine's per-process values summed, capped at 100), or <c>null</c>.</param>
+/// <param name="EngineCopyPercent">Highest Copy engine value on the dominant adapter (each engine's per-process values summed, capped at 100), or <c>null</c>.</param>
+/// <param name="MatchedEngineInstances">Number of distinct (process, LUID, phys, engine, type) entries across all tracked processes.</param>
+/// <param name="IsThrottledReuse">Whether this sample reuses the last result.</param>
+/// <param name="StatusMessage">Short human-readable message for overlay/diagnostics.</param>
 public sealed record GpuSampleResult(
     MetricProvenance Provenance,
     double? UtilizationPercent,

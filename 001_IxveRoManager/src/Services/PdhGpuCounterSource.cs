@@ -3,15 +3,15 @@ using System.Runtime.InteropServices;
 namespace IxveRo.Manager.Services;
 
 /// <summary>
-/// Lectura raw del contador PDH <c>\GPU Engine(*)\Utilization Percentage</c>.
+/// Raw reading of the PDH counter <c>\GPU Engine(*)\Utilization Percentage</c>.
 ///
-/// Solo descubrimiento + lectura de instancias contra el sistema.
+/// Only discovers and reads instances from the system.
 ///
-/// Semántica de primera muestra: el source mantiene estado
-/// (<see cref="_hasBaseline"/>); la primera <see cref="TryCollect"/> solo
-/// consume la lectura base y devuelve <c>isBaselineOnly = true</c> sin
-/// instancias. Separamos esos dos casos: baseline-only explícito vs datos válidos.
-/// Solo se devuelven instancias con CStatus válido o nuevo.
+/// First-sample semantics: the source keeps state
+/// (<see cref="_hasBaseline"/>); the first successful <see cref="TryCollect"/> only
+/// consumes the baseline reading and returns <c>isBaselineOnly = true</c> with no
+/// instances. The two cases are kept apart: explicit baseline-only vs valid data.
+/// Only instances with a valid or new CStatus are returned.
 /// </summary>
 public sealed class PdhGpuCounterSource : IGpuCounterSource
 {
@@ -116,8 +116,8 @@ public sealed class PdhGpuCounterSource : IGpuCounterSource
         // are read from the second call onward.
         if (!_hasBaseline)
         {
-            // Primera muestra: solo se consume el baseline. NO tocamos
-            // instancias.
+            // First sample: only the baseline is consumed. Instances are NOT
+            // read.
             _hasBaseline = true;
             isBaselineOnly = true;
             return true;
@@ -136,8 +136,8 @@ public sealed class PdhGpuCounterSource : IGpuCounterSource
 
         if (itemCount == 0 || bufferSize == 0)
         {
-            // Aún no existen instancias GPU (p.ej. nadie usa la GPU todavía).
-            // Sigue siendo una lectura válida del PDH.
+            // No GPU instances exist yet (e.g. nothing is using the GPU yet).
+            // This is still a valid PDH reading.
             readings = [];
             return true;
         }
@@ -146,8 +146,8 @@ public sealed class PdhGpuCounterSource : IGpuCounterSource
         {
             if (_buffer != nint.Zero)
                 Marshal.FreeHGlobal(_buffer);
-            // Insurance: el contador GPU Engine puede crecer entre la query de
-            // tamaño y la lectura (instancias nuevas). Reservamos margen mínimo.
+            // Insurance: the GPU Engine counter can grow between the size query
+            // and the read (new instances). A small extra margin is reserved.
             int reserve = checked((int)bufferSize + 4096);
             _buffer = Marshal.AllocHGlobal(reserve);
             _bufferBytes = reserve;
