@@ -152,25 +152,25 @@ public sealed class GpuMetricsSampler : IDisposable
             return false;
         }
 
-        const string lumTag = "_luid_";
+        const string luidTag = "_luid_";
         const string phys = "_phys_";
         const string eng = "_eng_";
         const string engType = "_engtype_";
 
-        var lumIndex = instanceName.IndexOf(lumTag, StringComparison.OrdinalIgnoreCase);
+        var luidIndex = instanceName.IndexOf(luidTag, StringComparison.OrdinalIgnoreCase);
         var physIndex = instanceName.IndexOf(phys, StringComparison.OrdinalIgnoreCase);
         var engIndex = instanceName.IndexOf(eng, StringComparison.OrdinalIgnoreCase);
         var engTypeIndex = instanceName.IndexOf(engType, StringComparison.OrdinalIgnoreCase);
 
         // Each marker's first occurrence must follow the previous one. Index 4 is the end of
         // "pid_", so a marker before that point fails.
-        if (lumIndex < 4 || physIndex <= lumIndex || engIndex <= physIndex || engTypeIndex <= engIndex)
+        if (luidIndex < 4 || physIndex <= luidIndex || engIndex <= physIndex || engTypeIndex <= engIndex)
         {
             return false;
         }
 
-        var pidText = instanceName.Substring(4, lumIndex - 4);
-        var luidKey = instanceName.Substring(lumIndex + lumTag.Length, physIndex - (lumIndex + lumTag.Length));
+        var pidText = instanceName.Substring(4, luidIndex - 4);
+        var luidKey = instanceName.Substring(luidIndex + luidTag.Length, physIndex - (luidIndex + luidTag.Length));
         var physText = instanceName.Substring(physIndex + phys.Length, engIndex - (physIndex + phys.Length));
         var engText = instanceName.Substring(engIndex + eng.Length, engTypeIndex - (engIndex + eng.Length));
         var engTypeText = instanceName.Substring(engTypeIndex + engType.Length);
@@ -180,7 +180,7 @@ public sealed class GpuMetricsSampler : IDisposable
             return false;
         }
 
-        if (!int.TryParse(physText, NumberStyles.Integer, CultureInfo.InvariantCulture, out var phys2) || phys2 < 0)
+        if (!int.TryParse(physText, NumberStyles.Integer, CultureInfo.InvariantCulture, out var physIdx) || physIdx < 0)
         {
             return false;
         }
@@ -197,7 +197,7 @@ public sealed class GpuMetricsSampler : IDisposable
 
         // Uppercasing the LUID makes case variants of the same adapter group under one key. The
         // engine type keeps its original case.
-        parsed = new ParsedGpuEngineInstance(pid, luidKey.ToUpperInvariant(), phys2, engIdx, engTypeText);
+        parsed = new ParsedGpuEngineInstance(pid, luidKey.ToUpperInvariant(), physIdx, engIdx, engTypeText);
         return true;
     }
 

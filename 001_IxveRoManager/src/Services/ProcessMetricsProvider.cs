@@ -30,16 +30,12 @@ public sealed class WindowsProcessMetricsProvider : IProcessMetricsProvider
             using var p = Process.GetProcessById(processId);
             // Start time ties the snapshot to one process instance, since Windows can reuse a
             // process ID after exit.
-            var ticks = p.StartTime.ToUniversalTime().Ticks;
-            var tar = p.TotalProcessorTime.Ticks;
-            var ws = p.WorkingSet64;
-            var pb = p.PrivateMemorySize64;
             snapshot = new ProcessMetricsSnapshot(
                 processId,
-                ticks,
-                tar,
-                ws,
-                pb);
+                p.StartTime.ToUniversalTime().Ticks,
+                p.TotalProcessorTime.Ticks,
+                p.WorkingSet64,
+                p.PrivateMemorySize64);
             return true;
         }
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or Win32Exception)

@@ -128,7 +128,7 @@ public sealed class ResourceSampler : IDisposable
 
     public ResourceSample Sample(CoreWebView2Environment? environment)
     {
-        // Taken before enumeration so SamplerOverheadMs includes the GetProcessInfos call; it uses
+        // Taken before enumeration so MonitorOverheadMs includes the GetProcessInfos call; it uses
         // the real stopwatch, not the injected monotonic clock.
         var overheadStartTimestamp = Stopwatch.GetTimestamp();
         var timestampUtc = _getUtcNow();
@@ -235,7 +235,7 @@ public sealed class ResourceSampler : IDisposable
         var currentMonotonicTimestamp = _getMonotonicTimestamp();
         long workingSetTotal = 0;
         long privateTotal = 0;
-        var cpuPercentTotal = 0d;
+        var coreFractionTotal = 0d;
         var measuredCount = 0;
         var cpuMeasuredCount = 0;
         var failedCount = 0;
@@ -271,7 +271,7 @@ public sealed class ResourceSampler : IDisposable
                     // ticks over 1.0 s is 0.5 of one core; with 4 logical processors the per-PID
                     // value is 12.5%.
                     var coreFraction = (cpuTicksDelta / 10_000_000d) / elapsedSeconds;
-                    cpuPercentTotal += coreFraction;
+                    coreFractionTotal += coreFraction;
                     perCpu = Math.Clamp((coreFraction / _logicalProcessorCount) * 100d, 0d, 100d);
                     cpuMeasuredCount++;
                 }
@@ -295,7 +295,7 @@ public sealed class ResourceSampler : IDisposable
 
         // GPU sampling; see GpuMetricsSampler.
         var gpuResult = _gpuSampler?.SampleForProcesses(_trackedPidScratch);
-        var gpuMemoryMb = gpuResult?.UtilizationPercent;
+        var gpuPercent = gpuResult?.UtilizationPercent;
         var gpuMessage = gpuResult?.StatusMessage ?? DefaultGpuUnavailableMessage;
         var gpuProvenance = gpuResult?.Provenance ?? MetricProvenance.Unavailable;
         var gpuAdapter = gpuResult?.AdapterName;
@@ -325,7 +325,7 @@ public sealed class ResourceSampler : IDisposable
         // Core fractions are summed across PIDs, then normalized. Example: 0.5 and 1.5 cores on 8
         // logical processors gives 2.0 / 8 = 25%.
         double? cpu = cpuMeasuredCount > 0
-            ? Math.Clamp((cpuPercentTotal / _logicalProcessorCount) * 100d, 0d, 100d)
+            ? Math.Clamp((coreFractionTotal / _logicalProcessorCount) * 100d, 0d, 100d)
             : null;
 
         // Any failed PID makes the sample Partial even when CPU is still null, so Partial takes
@@ -338,7 +338,7 @@ public sealed class ResourceSampler : IDisposable
                 cpu,
                 workingSetTotal,
                 privateTotal,
-                gpuMemoryMb,
+                gpuPercent,
                 gpuMessage,
                 _uniquePidScratch.Count,
                 measuredCount,
@@ -361,7 +361,7 @@ public sealed class ResourceSampler : IDisposable
                 CpuPercent: null,
                 workingSetTotal,
                 privateTotal,
-                gpuMemoryMb,
+                gpuPercent,
                 gpuMessage,
                 _uniquePidScratch.Count,
                 measuredCount,
@@ -379,7 +379,7 @@ public sealed class ResourceSampler : IDisposable
             cpu,
             workingSetTotal,
             privateTotal,
-            gpuMemoryMb,
+            gpuPercent,
             gpuMessage,
             _uniquePidScratch.Count,
             measuredCount,
