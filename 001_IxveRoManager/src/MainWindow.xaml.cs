@@ -144,7 +144,7 @@ public partial class MainWindow : Window
             return false;
         }
         // Accepted range is 200 to 10000 ms inclusive.
-        if (!int.TryParse(StaggerBox.Text.Trim(), out var stagger) || stagger is < 200 or > 10_000)
+        if (!int.TryParse(StaggerBox.Text.Trim(), out var stagger) || stagger is < AppSettings.MinStaggerDelayMs or > AppSettings.MaxStaggerDelayMs)
         {
             MessageBox.Show(this, "Enter a stagger delay between 200 and 10000 ms.", "Invalid Stagger Delay", MessageBoxButton.OK, MessageBoxImage.Warning);
             return false;

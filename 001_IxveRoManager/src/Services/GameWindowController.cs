@@ -89,7 +89,7 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
 
         lock (_sync)
         {
-            // Sets the initial 1500 ms cadence before the timer starts.
+            // Sets the initial sampler cadence before the timer starts.
             UpdateSamplerCadenceLocked();
         }
 
@@ -343,7 +343,7 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
 
         lock (_sync)
         {
-            if (!_settings.TryAddNextProfileId(out nextId!))
+            if (!_settings.TryAddNextProfileId(out nextId))
             {
                 return Task.FromResult(new ActionResultDto(false, "Maximum profile count (12) reached."));
             }
@@ -839,10 +839,10 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
 
             lock (_sync)
             {
-                var profileDto = _states[id].LastHud;
+                var lastHud = _states[id].LastHud;
                 // Resting is refused while the last HUD read reports the character dead, so the
                 // death stays on screen.
-                if (profileDto?.IsDead == true)
+                if (lastHud?.IsDead == true)
                 {
                     return Task.FromResult(new ActionResultDto(false, "Cannot enter Screen-Rest while character is dead.", GetProfileCard(id)));
                 }
@@ -954,8 +954,8 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
                 string displayName;
                 lock (_sync)
                 {
-                    var profileDto = _states[session.ProfileName].LastHud;
-                    isDead = profileDto?.IsDead == true;
+                    var lastHud = _states[session.ProfileName].LastHud;
+                    isDead = lastHud?.IsDead == true;
                     displayName = _settings.GetDisplayName(session.ProfileName);
                 }
 
@@ -1479,7 +1479,7 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
 
                 int autoRestMinutes;
                 string windowBehavior;
-                string cpuPolicy;
+                string restMode;
                 bool muteRest;
                 bool memHint;
                 bool showCurtain;
@@ -1490,7 +1490,7 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
                 {
                     autoRestMinutes = _settings.AutoRestMinutes;
                     windowBehavior = _settings.ScreenRestWindowBehavior;
-                    cpuPolicy = _settings.ScreenRestMode;
+                    restMode = _settings.ScreenRestMode;
                     muteRest = _settings.MuteOnScreenRest;
                     memHint = _settings.LowMemoryHintOnRest;
                     showCurtain = _settings.ShowRestCurtainWindow;
@@ -1523,9 +1523,9 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
                             // While resting, the working set is trimmed at most every 120 s per
                             // profile. The time is stamped under the lock so two passes cannot
                             // both trim.
-                            if (chromeLiveSync.IsResting && (now - state.LastOsWsTrimUtc) >= TimeSpan.FromSeconds(120))
+                            if (chromeLiveSync.IsResting && (now - state.LastWorkingSetTrimUtc) >= TimeSpan.FromSeconds(120))
                             {
-                                state.LastOsWsTrimUtc = now;
+                                state.LastWorkingSetTrimUtc = now;
                                 shouldTrim = true;
                             }
                         }
@@ -1596,7 +1596,7 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
                             chromeSettings.UpdateDisplayName(displayName);
                         }
 
-                        session.EnterScreenRest(cpuPolicy, windowBehavior, muteRest, memHint);
+                        session.EnterScreenRest(restMode, windowBehavior, muteRest, memHint);
                         if (session is ChromeGameWindowSession chromeCurtain)
                         {
                             var card = GetProfileCard(id);
@@ -1824,7 +1824,7 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
                 }
             });
 
-            var (sample, bundledIndividual) = await Task.Run(() =>
+            var (sample, perProfileUsage) = await Task.Run(() =>
             {
                 var unified = new Dictionary<int, TrackedProcessDescriptor>();
                 // Merged by process ID, so each process is sampled once even if both sources list
@@ -1895,10 +1895,10 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
                 {
                     // This pass and the reconcile pass both write ChromeRamMb. The later one wins
                     // until the next pass.
-                    if (bundledIndividual.TryGetValue(id, out var mem))
+                    if (perProfileUsage.TryGetValue(id, out var usage))
                     {
-                        _states[id].ChromeRamMb = mem.Ram;
-                        _states[id].ChromeCpuPercent = mem.Cpu;
+                        _states[id].ChromeRamMb = usage.Ram;
+                        _states[id].ChromeCpuPercent = usage.Cpu;
                     }
                     else if (_states[id].Engine == "chrome")
                     {
@@ -1975,7 +1975,7 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
             normalizedGameUrl = normalized;
         }
 
-        if (request.StaggerDelayMs.HasValue && (request.StaggerDelayMs.Value < 200 || request.StaggerDelayMs.Value > 10000))
+        if (request.StaggerDelayMs.HasValue && (request.StaggerDelayMs.Value < AppSettings.MinStaggerDelayMs || request.StaggerDelayMs.Value > AppSettings.MaxStaggerDelayMs))
         {
             return (false, "StaggerDelayMs must be between 200 and 10000.", null);
         }
@@ -2778,7 +2778,7 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
             : "";
         var genericAlertMsg = "Character died" + detail;
 
-        var alertMessage = LocalizationService.Current.Get("alerts.characterDead", "ตัวละครตาย! กรุณาตรวจสอบหน้าต่างเกมทันที") + $"{detail}";
+        var alertMessage = LocalizationService.Current.Get("alerts.characterDead", "ตัวละครตาย! กรุณาตรวจสอบหน้าต่างเกมทันที") + detail;
 
         state.ActiveAlertKind = "characterDead";
         state.ActiveAlertDetail = genericAlertMsg;
@@ -2901,7 +2901,7 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
             state.DeathAlertActive = false;
             state.WeightAlertActive = false;
             state.LastMemoryTrimUtc = DateTime.MinValue;
-            state.LastOsWsTrimUtc = DateTime.MinValue;
+            state.LastWorkingSetTrimUtc = DateTime.MinValue;
             state.HealthMonitor.Reset();
             state.UserInitiatedClose = false;
             state.EverVerified = false;
@@ -3222,7 +3222,7 @@ public sealed class GameWindowController : IGameWindowController, IDisposable
 
         public DateTime LastMemoryTrimUtc { get; set; } = DateTime.MinValue;
 
-        public DateTime LastOsWsTrimUtc { get; set; } = DateTime.MinValue;
+        public DateTime LastWorkingSetTrimUtc { get; set; } = DateTime.MinValue;
 
         public SessionHealthMonitor HealthMonitor { get; } = new();
 
