@@ -644,11 +644,10 @@ public sealed class LocalProxyForwarder : IDisposable
         await Task.WhenAny(t1, t2).ConfigureAwait(false);
         relayCts.Cancel();
 
-        Task[] pendingTasks = [t1, t2];
         try
         {
             // Both copies are awaited so neither stream is disposed while a copy is still running.
-            await Task.WhenAll(pendingTasks).ConfigureAwait(false);
+            await Task.WhenAll(t1, t2).ConfigureAwait(false);
         }
         catch
         {

@@ -120,8 +120,7 @@ public sealed class ProxyConfigService
             }
         }
 
-        var up = new UpstreamProxyEndpoint(type, host, draft.Port, user, pass);
-        return (true, null, up);
+        return (true, null, new UpstreamProxyEndpoint(type, host, draft.Port, user, pass));
     }
 
     public (bool Ok, string? Error, StoredProfileProxy? Saved) SaveProxy(string profileId, ProxyUpdateRequest request)
@@ -260,16 +259,16 @@ public sealed class ProxyConfigService
         var saved = c is not null && string.Equals(c.Mode, "builtin", StringComparison.OrdinalIgnoreCase) &&
                     !string.IsNullOrWhiteSpace(c.Host) && c.Port > 0;
 
-        var wanted = isProfileOpen && !string.IsNullOrWhiteSpace(activeChromeProxyArg);
-        var forwarderMatchesWanted = saved && forwarder.Running &&
-                                     !string.IsNullOrWhiteSpace(forwarder.ProxyServerUrl) &&
-                                     string.Equals(activeChromeProxyArg?.Trim(),
-                                         forwarder.ProxyServerUrl, StringComparison.OrdinalIgnoreCase);
+        var chromeHasProxyArg = isProfileOpen && !string.IsNullOrWhiteSpace(activeChromeProxyArg);
+        var chromeUsesForwarder = saved && forwarder.Running &&
+                                  !string.IsNullOrWhiteSpace(forwarder.ProxyServerUrl) &&
+                                  string.Equals(activeChromeProxyArg?.Trim(),
+                                      forwarder.ProxyServerUrl, StringComparison.OrdinalIgnoreCase);
 
         // Restart is needed only while the profile is open: either a proxy is saved but the
         // browser's proxy argument differs from the running forwarder, or no proxy is saved and
         // the browser still has one.
-        var restartRequired = isProfileOpen && (saved && !forwarderMatchesWanted || !saved && wanted);
+        var restartRequired = isProfileOpen && (saved && !chromeUsesForwarder || !saved && chromeHasProxyArg);
 
         return new ProfileProxyDto(
             ProfileId: profileId,
@@ -285,7 +284,7 @@ public sealed class ProxyConfigService
             ForwarderPort: forwarder.LocalPort,
             ForwarderUrl: forwarder.ProxyServerUrl,
             ForwarderError: forwarder.LastError,
-            ChromeUsingProxy: wanted && forwarderMatchesWanted,
+            ChromeUsingProxy: chromeHasProxyArg && chromeUsesForwarder,
             NeedsRestart: restartRequired,
             LastTestOk: c?.LastTestOk,
             LastTestIp: c?.LastTestIp,
