@@ -26,10 +26,7 @@ public interface IGameWindowController : IDisposable
     Task<ActionResultDto> FocusProfileAsync(string rawProfileId);
     Task<ActionResultDto> ReloadProfileAsync(string rawProfileId);
     Task<ActionResultDto> RestartProfileAsync(string rawProfileId);
-    /// <summary>
-    /// AppSettings.TryAddNextProfileId and TryRemoveProfileId define the slot rules: the lowest
-    /// missing slot is added first, and the last remaining slot is never removed.
-    /// </summary>
+    /// <summary>Closes one slot's window.</summary>
     Task<ActionResultDto> CloseProfileAsync(string rawProfileId);
     /// <summary>Puts one slot into its configured rest mode.</summary>
     Task<ActionResultDto> RestProfileAsync(string rawProfileId);
@@ -37,6 +34,8 @@ public interface IGameWindowController : IDisposable
     Task<ActionResultDto> WakeProfileAsync(string rawProfileId);
     /// <summary>Clears the latched alert state of one slot.</summary>
     ActionResultDto DismissProfileAlert(string rawProfileId);
+    // AppSettings.TryAddNextProfileId and TryRemoveProfileId define the slot rules: the lowest
+    // missing slot is added first, and the last remaining slot is never removed.
     /// <summary>Adds the next missing NC-XX slot.</summary>
     Task<ActionResultDto> AddProfileSlotAsync();
     /// <summary>Removes one active slot, optionally deleting its profile data.</summary>

@@ -34,7 +34,7 @@ public static class LocalApiSecurity
             return new ApiSecurityResult(false, 403, "Forbidden: only 127.0.0.1 loopback requests are permitted.");
         }
 
-        // Expected host constants natively mapped without using 0.0.0.0 exposure binding.
+        // Host header values accepted for the bound loopback port.
         var expectedIpHost = $"127.0.0.1:{boundPort}";
         var expectedLocalhost = $"localhost:{boundPort}";
 

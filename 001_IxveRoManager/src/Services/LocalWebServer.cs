@@ -86,10 +86,10 @@ public sealed class LocalWebServer : IAsyncDisposable
                     context.Request.Method,
                     context.Request.Headers.Origin.ToString(),
                     context.Request.Headers["Sec-Fetch-Site"].ToString(),
-                    context.Request.Headers["X-IxveRo-Client"].ToString(),
+                    context.Request.Headers[LocalApiSecurity.ClientHeaderName].ToString(),
                     BoundPort,
                     _enforceSessionToken && !isPublicReadOnly ? SessionToken : null,
-                    context.Request.Headers["X-IxveRo-Token"].ToString()
+                    context.Request.Headers[LocalApiSecurity.SessionTokenHeaderName].ToString()
                 );
 
                 if (!securityCheck.Allowed)
@@ -347,8 +347,6 @@ public sealed class LocalWebServer : IAsyncDisposable
 
         app.MapPost("/api/sounds/{kind}", async (string kind, HttpRequest req) =>
         {
-            // 5 × 1024 × 1024 = 5,242,880 bytes.
-            const long maxSoundFileBytes = 5L * 1024 * 1024;
             using var ms = new MemoryStream();
             var buffer = new byte[16 * 1024];
             var total = 0;
@@ -358,7 +356,7 @@ public sealed class LocalWebServer : IAsyncDisposable
                 // The size is checked while reading, so an oversized upload is dropped after at
                 // most one extra 16 KiB chunk instead of being buffered whole.
                 total += read;
-                if (total > maxSoundFileBytes)
+                if (total > AlertSoundService.MaxSoundFileBytes)
                     return Results.BadRequest(new { error = "Audio file exceeds 5 MB limit." });
                 ms.Write(buffer, 0, read);
             }
