@@ -133,7 +133,7 @@ public partial class App : System.Windows.Application
         catch (Exception ex)
         {
             MessageBox.Show(
-                LocalizationService.Current.Format("errors.startupFailed", ("detail", (object)ex.Message)),
+                LocalizationService.Current.Format("errors.startupFailed", ("detail", ex.Message)),
                 "IxveRo Multi Manager",
                 MessageBoxButton.OK,
                 MessageBoxImage.Error);

@@ -59,12 +59,12 @@ public static class DashboardAppLauncher
     /// <summary>
     /// Build standalone-app arguments with the given profile directory as user-data-dir.
     /// </summary>
-    public static string BuildStandaloneAppArguments(string dashboardUrl, string controllerProfileDir, int width = 1280, int height = 820)
+    public static string BuildStandaloneAppArguments(string dashboardUrl, string profileDir, int width = 1280, int height = 820)
     {
         // The requested size has a floor of 320x240, so 200x100 becomes --window-size=320,240. The
         // profile directory is the only user-data-dir passed, which keeps each profile's browser
         // process separate.
-        var userDir = ChromeProcessInspector.NormalizeDirectoryPath(controllerProfileDir);
+        var userDir = ChromeProcessInspector.NormalizeDirectoryPath(profileDir);
         // Replace the default window size with the caller's requested geometry.
         var flags = ControllerLowMemFlags
             .Where(f => !f.StartsWith("--window-size=", StringComparison.OrdinalIgnoreCase))
@@ -172,11 +172,11 @@ public static class DashboardAppLauncher
     /// </summary>
     private static void CloseProfileWindows(string profileDir)
     {
-        foreach (var process in new[] { "chrome", "msedge" })
+        foreach (var processName in new[] { "chrome", "msedge" })
         {
             try
             {
-                var standalone = ChromeProcessInspector.FindStandaloneBrowserByUserDataDir(profileDir, process);
+                var standalone = ChromeProcessInspector.FindStandaloneBrowserByUserDataDir(profileDir, processName);
                 if (standalone is null)
                     continue;
                 CloseStandaloneBrowserWindows(standalone);

@@ -29,27 +29,27 @@ public sealed class TrayIconService : IDisposable
         Action onCloseAll,
         Action onExit)
     {
-        var l = LocalizationService.Current;
+        var loc = LocalizationService.Current;
         _customIcon = CreateBadgeIcon();
         _menu = new ContextMenuStrip();
-        var openDashboard = new ToolStripMenuItem(l.Format("tray.openDashboard", ("url", dashboardUrl)));
+        var openDashboard = new ToolStripMenuItem(loc.Format("tray.openDashboard", ("url", dashboardUrl)));
         openDashboard.Font = new System.Drawing.Font(openDashboard.Font, System.Drawing.FontStyle.Bold);
         openDashboard.Click += (_, _) => onOpenDashboard();
-        var openQuick = new ToolStripMenuItem(l.Get("tray.openQuickSwitcher", "เปิดหน้าต่างสลับจอเร็ว"));
+        var openQuick = new ToolStripMenuItem(loc.Get("tray.openQuickSwitcher", "เปิดหน้าต่างสลับจอเร็ว"));
         openQuick.Click += (_, _) => onOpenQuickSwitcher();
-        var openAll = new ToolStripMenuItem(l.Get("tray.openAll", "เปิดทุกจอ (6 จอ)"));
+        var openAll = new ToolStripMenuItem(loc.Get("tray.openAll", "เปิดทุกจอ (6 จอ)"));
         openAll.Click += (_, _) => onOpenAll();
-        var tile = new ToolStripMenuItem(l.Get("tray.tile3x2", "จัดเรียงจอ 3×2"));
+        var tile = new ToolStripMenuItem(loc.Get("tray.tile3x2", "จัดเรียงจอ 3×2"));
         tile.Click += (_, _) => onTile();
-        var restAll = new ToolStripMenuItem(l.Get("tray.restAll", "พักทุกจอ (ประหยัดทรัพยากร)"));
+        var restAll = new ToolStripMenuItem(loc.Get("tray.restAll", "พักทุกจอ (ประหยัดทรัพยากร)"));
         restAll.Click += (_, _) => onRestAll();
-        var wakeAll = new ToolStripMenuItem(l.Get("tray.wakeAll", "คืนภาพทุกจอ"));
+        var wakeAll = new ToolStripMenuItem(loc.Get("tray.wakeAll", "คืนภาพทุกจอ"));
         wakeAll.Click += (_, _) => onWakeAll();
-        var reconnect = new ToolStripMenuItem(l.Get("tray.reconnectChrome", "เชื่อมต่อจอ Chrome ที่เปิดอยู่"));
+        var reconnect = new ToolStripMenuItem(loc.Get("tray.reconnectChrome", "เชื่อมต่อจอ Chrome ที่เปิดอยู่"));
         reconnect.Click += (_, _) => onReconnect();
-        var closeAll = new ToolStripMenuItem(l.Get("tray.closeAll", "ปิดทุกจอ"));
+        var closeAll = new ToolStripMenuItem(loc.Get("tray.closeAll", "ปิดทุกจอ"));
         closeAll.Click += (_, _) => onCloseAll();
-        var exit = new ToolStripMenuItem(l.Get("tray.exit", "ปิดตัวควบคุม (ออกจากโปรแกรม)"));
+        var exit = new ToolStripMenuItem(loc.Get("tray.exit", "ปิดตัวควบคุม (ออกจากโปรแกรม)"));
         exit.Click += (_, _) => onExit();
         // Items appear in the order they are added, and the separators set off the dashboard
         // entries and the exit entry from the window commands.
@@ -68,7 +68,7 @@ public sealed class TrayIconService : IDisposable
         _notifyIcon = new NotifyIcon
         {
             Icon = _customIcon,
-            Text = TruncateTooltip(l.Format("tray.tooltip", ("url", dashboardUrl))),
+            Text = TruncateTooltip(loc.Format("tray.tooltip", ("url", dashboardUrl))),
             ContextMenuStrip = _menu,
             Visible = true
         };
