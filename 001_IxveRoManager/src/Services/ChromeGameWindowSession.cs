@@ -7,7 +7,6 @@ using System.Windows;
 using IxveRo.Manager.Configuration;
 using IxveRo.Manager.Services;
 using IxveRo.Manager.Windows;
-using MediaPath = System.IO.Path;
 
 namespace IxveRo.Manager.Services;
 
@@ -99,7 +98,7 @@ public sealed class ChromeGameWindowSession : IGameWindowSession, IDetachableGam
     /// (<c>http://127.0.0.1:&lt;port&gt;</c>). Anything else throws <see cref="ArgumentException"/>,
     /// because Chrome's <c>--proxy-server</c> switch is whitespace-delimited and would
     /// otherwise let an attacker-controlled value inject additional command-line switches.
-    /// Returned flags include loopback bypass and an OS-level UDP-proxy guard for WebRTC.
+    /// Returned flags include loopback bypass and a WebRTC guard against non-proxied UDP.
     /// </summary>
     public static string[] BuildSafeLocalProxyArgs(string? localProxyServerUrl)
     {
@@ -154,7 +153,7 @@ public sealed class ChromeGameWindowSession : IGameWindowSession, IDetachableGam
         SlotIndex = slotIndex;
         ProfileName = profileName;
         _displayName = profileName;
-        _profileDir = MediaPath.Combine(chromeProfilesRoot, profileName);
+        _profileDir = Path.Combine(chromeProfilesRoot, profileName);
         _url = url;
         _initialPreset = initialPreset;
         _reportStatus = reportStatus;
@@ -291,18 +290,18 @@ public sealed class ChromeGameWindowSession : IGameWindowSession, IDetachableGam
         process.Dispose();
 
         // Poll briefly for the new browser-process window to appear.
-        var deadline = Stopwatch.StartNew();
+        var sw = Stopwatch.StartNew();
         DiscoveredChromeProfile? discovered = null;
         // Scans every 200 ms for up to 10 s, about 50 attempts, and stops early if the session is
         // closed, detached or cancelled.
-        while (deadline.Elapsed < TimeSpan.FromSeconds(10) && !cancellationToken.IsCancellationRequested && !_isClosed && !_isDetached)
+        while (sw.Elapsed < TimeSpan.FromSeconds(10) && !cancellationToken.IsCancellationRequested && !_isClosed && !_isDetached)
         {
             var scanned = await Task
                 .Run(() => ChromeProcessInspector.ScanManagedChromeProfiles(_chromeProfilesRoot), cancellationToken);
 
-            if (scanned.TryGetValue(ProfileName, out DiscoveredChromeProfile? found2) && found2.MainHwnd != IntPtr.Zero)
+            if (scanned.TryGetValue(ProfileName, out DiscoveredChromeProfile? launched) && launched.MainHwnd != IntPtr.Zero)
             {
-                discovered = found2;
+                discovered = launched;
                 break;
             }
 
@@ -843,7 +842,7 @@ public sealed class ChromeGameWindowSession : IGameWindowSession, IDetachableGam
                 // 486 (480 + 6 gap) and its top edge is work.Top + 276.
                 int col = SlotIndex % cols;
                 int row = SlotIndex / cols;
-                double gap = 6d;
+                double gap = WindowLayoutService.DefaultGap;
                 double left = Math.Min(work.Left + (width + gap) * col, Math.Max(work.Left, work.Right - width));
                 double top = Math.Min(work.Top + (height + gap) * row, Math.Max(work.Top, work.Bottom - height));
                 _restCurtain.Left = left;
@@ -914,12 +913,12 @@ public sealed class ChromeGameWindowSession : IGameWindowSession, IDetachableGam
         double logicalWidth = behavior == "compact-960x540" ? 960d : 480d;
         double logicalHeight = behavior == "compact-960x540" ? 540d : 270d;
         // The compact window stays at least 300x220 even on a very small work area.
-        double width = Math.Max(300d, Math.Min(logicalWidth, work.Width));
-        double height = Math.Max(220d, Math.Min(logicalHeight, work.Height));
+        double width = Math.Max(WindowLayoutService.MinPlayableWidth, Math.Min(logicalWidth, work.Width));
+        double height = Math.Max(WindowLayoutService.MinPlayableHeight, Math.Min(logicalHeight, work.Height));
         (int cols, _) = WindowLayoutService.GetGridDimensionsForCount(TotalProfileSlots);
         int col = SlotIndex % cols;
         int row = SlotIndex / cols;
-        double gap = 6d;
+        double gap = WindowLayoutService.DefaultGap;
         // Each edge is clamped so the window stays inside the work area; a window wider than the
         // area is pinned to its left edge. The result is multiplied by the DPI scale because
         // MoveAndResizeWindow takes physical pixels.

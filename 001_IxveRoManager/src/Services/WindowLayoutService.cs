@@ -84,7 +84,7 @@ public static class WindowLayoutService
         var wa = SystemParameters.WorkArea;
         var dims = GetGridDimensionsForCount(totalProfiles);
         var rect = new LayoutRect(wa.Left, wa.Top, wa.Width, wa.Height);
-        return CalculateGrid(rect, dims.Columns, dims.Rows, 6.0, MinPlayableWidth, MinPlayableHeight);
+        return CalculateGrid(rect, dims.Columns, dims.Rows, DefaultGap, MinPlayableWidth, MinPlayableHeight);
     }
     public static GridLayoutResult PlaceWindow(Window window, int zeroBasedSlot, int totalProfiles = 6)
     {

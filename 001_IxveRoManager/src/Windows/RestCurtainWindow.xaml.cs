@@ -42,7 +42,7 @@ public partial class RestCurtainWindow : Window
 
     /// <summary>
     /// Owns one rest overlay per session; onWakeRequested runs at most once per wake action, since
-    /// every exit path except CloseSilently sets or checks _suppressWakeOnClose first.
+    /// every exit path sets or checks _suppressWakeOnClose first.
     /// </summary>
     public RestCurtainWindow(string profileId, string displayName, Action onWakeRequested)
     {
