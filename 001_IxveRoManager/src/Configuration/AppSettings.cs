@@ -378,11 +378,11 @@ public sealed partial class AppSettings
     }
 
     /// <summary>Trims, flattens line breaks and caps the length at <see cref="MaxDisplayNameLength"/>.</summary>
-    public static string SanitizeDisplayName(string? rawName, string fallbackProfileId)
+    public static string SanitizeDisplayName(string? rawName, string fallback)
     {
         if (string.IsNullOrWhiteSpace(rawName))
         {
-            return fallbackProfileId;
+            return fallback;
         }
 
         // Line breaks become spaces so a name stays on one line. The cut at 40 can land on a
@@ -393,7 +393,7 @@ public sealed partial class AppSettings
             cleaned = cleaned.Substring(0, MaxDisplayNameLength).Trim();
         }
 
-        return string.IsNullOrWhiteSpace(cleaned) ? fallbackProfileId : cleaned;
+        return string.IsNullOrWhiteSpace(cleaned) ? fallback : cleaned;
     }
 
     /// <summary>
@@ -655,7 +655,7 @@ public sealed partial class AppSettings
                                    ProfileHealthAlerts.TryGetValue(id, out var alert) ? alert : true;
             // AutoRest defaults false; missing/null dict simply disables every slot.
             normalizedAutoRest[id] = ProfileAutoRest is not null &&
-                                     ProfileAutoRest.TryGetValue(id, out var ar) && ar;
+                                     ProfileAutoRest.TryGetValue(id, out var autoRest) && autoRest;
             // Death alerts default to on; matches IsDeathAlertEnabled semantics.
             normalizedDeathAlerts[id] = ProfileDeathAlerts is not null &&
                                         ProfileDeathAlerts.TryGetValue(id, out var death) ? death : true;

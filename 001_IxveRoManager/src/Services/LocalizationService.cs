@@ -57,7 +57,7 @@ public sealed class LocalizationService
     }
 
     /// <summary>
-    /// ดึงข้อความแปลตาม Key ที่ระบุ (เช่น "topBar.search" หรือ "device.connect")
+    /// ดึงข้อความแปลตาม Key ที่ระบุ (เช่น "tray.openDashboard" หรือ "detailStatus.closed")
     /// หากไม่พบ Key ระบบจะนำ fallback ไปใช้ แต่หากไม่มี fallback ด้วย จะคืนค่า Key นั้นๆ เลย
     /// </summary>
     public string Get(string key, string? fallback = null)
@@ -69,7 +69,7 @@ public sealed class LocalizationService
     }
 
     /// <summary>
-    /// ดึงข้อความแปล และทำการสลับค่าตัวแปรภายใน (Placeholder) เช่น {name}, {count}, {number}
+    /// ดึงข้อความแปล และทำการสลับค่าตัวแปรภายใน (Placeholder) เช่น {detail}, {url}
     /// </summary>
     public string Format(string key, params (string name, object?)[] args)
     {
@@ -84,7 +84,7 @@ public sealed class LocalizationService
     }
 
     /// <summary>
-    /// แปลสถานะสั่งงานเปิดมือถือ (Status Tags) ให้เป็นภาษาที่อ่านเข้าใจง่าย
+    /// แปลสถานะของหน้าต่างเกม (DetailStatus) ให้เป็นภาษาที่อ่านเข้าใจง่าย
     /// </summary>
     public string TranslateDetailStatus(string? rawStatus)
     {
